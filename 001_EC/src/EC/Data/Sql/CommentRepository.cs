@@ -1,0 +1,12 @@
+using EC.Data.Sql.Base;
+using EC.Models;
+
+namespace EC.Data.Sql
+{
+    public class CommentRepository : RepositoryWithHistory<Comment,CommentHistory>, ICommentRepository
+    {
+        public CommentRepository(ECModelContext context) : base(context)
+        {
+        }
+    }
+}

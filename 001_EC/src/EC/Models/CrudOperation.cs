@@ -1,0 +1,11 @@
+namespace EC.Models
+{
+    /// <summary>
+    /// Kind of change passed to history inserts.
+    /// </summary>
+    public enum CrudOperation {
+        Create,
+        Update,
+        Delete
+    }
+}
