@@ -1,4 +1,4 @@
-namespace CALNERO.Properties {
+namespace EC.Properties {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -26,7 +26,7 @@ namespace CALNERO.Properties {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("CALNERO.Properties.ModelLocalization", typeof(ModelLocalization).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("EC.Properties.ModelLocalization", typeof(ModelLocalization).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -510,6 +510,276 @@ namespace CALNERO.Properties {
         public static string Web {
             get {
                 return ResourceManager.GetString("Web", resourceCulture);
+            }
+        }
+        
+        public static string CheckDuplicate {
+            get {
+                return ResourceManager.GetString("CheckDuplicate", resourceCulture);
+            }
+        }
+        
+        public static string ContactViewTitle {
+            get {
+                return ResourceManager.GetString("ContactViewTitle", resourceCulture);
+            }
+        }
+        
+        public static string DefaultLayoutDeleteError {
+            get {
+                return ResourceManager.GetString("DefaultLayoutDeleteError", resourceCulture);
+            }
+        }
+        
+        public static string DeleteSubItemFirst {
+            get {
+                return ResourceManager.GetString("DeleteSubItemFirst", resourceCulture);
+            }
+        }
+        
+        public static string Fail {
+            get {
+                return ResourceManager.GetString("Fail", resourceCulture);
+            }
+        }
+        
+        public static string InstalationFirstStepOk {
+            get {
+                return ResourceManager.GetString("InstalationFirstStepOk", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewMode_Requiredl_DataSource {
+            get {
+                return ResourceManager.GetString("InstallViewMode_Requiredl_DataSource", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Author {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Author", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Confirm_password {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Confirm_password", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_ConnectionString {
+            get {
+                return ResourceManager.GetString("InstallViewModel_ConnectionString", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Copyright {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Copyright", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_DataSource {
+            get {
+                return ResourceManager.GetString("InstallViewModel_DataSource", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Email_address {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Email_address", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Password {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Password", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_AdminEmail {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_AdminEmail", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_AdminPassword {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_AdminPassword", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_AdminUserName {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_AdminUserName", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_Author {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_Author", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_ConnectionString {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_ConnectionString", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_Copyright {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_Copyright", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_SiteDescription {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_SiteDescription", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_SiteSlogan {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_SiteSlogan", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_SiteTitle {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_SiteTitle", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_Required_SiteUrl {
+            get {
+                return ResourceManager.GetString("InstallViewModel_Required_SiteUrl", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_SiteDescription {
+            get {
+                return ResourceManager.GetString("InstallViewModel_SiteDescription", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_SiteSlogan {
+            get {
+                return ResourceManager.GetString("InstallViewModel_SiteSlogan", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_SiteTitle {
+            get {
+                return ResourceManager.GetString("InstallViewModel_SiteTitle", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_SiteUrl {
+            get {
+                return ResourceManager.GetString("InstallViewModel_SiteUrl", resourceCulture);
+            }
+        }
+        
+        public static string InstallViewModel_User_name {
+            get {
+                return ResourceManager.GetString("InstallViewModel_User_name", resourceCulture);
+            }
+        }
+        
+        public static string LogOnViewModel_OpenID {
+            get {
+                return ResourceManager.GetString("LogOnViewModel_OpenID", resourceCulture);
+            }
+        }
+        
+        public static string LogOnViewModel_Password {
+            get {
+                return ResourceManager.GetString("LogOnViewModel_Password", resourceCulture);
+            }
+        }
+        
+        public static string LogOnViewModel_Remember_me {
+            get {
+                return ResourceManager.GetString("LogOnViewModel_Remember_me", resourceCulture);
+            }
+        }
+        
+        public static string LogOnViewModel_User_name {
+            get {
+                return ResourceManager.GetString("LogOnViewModel_User_name", resourceCulture);
+            }
+        }
+        
+        public static string NewComment_Invalid {
+            get {
+                return ResourceManager.GetString("NewComment_Invalid", resourceCulture);
+            }
+        }
+        
+        public static string NewComment_Sended {
+            get {
+                return ResourceManager.GetString("NewComment_Sended", resourceCulture);
+            }
+        }
+        
+        public static string OK {
+            get {
+                return ResourceManager.GetString("OK", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_Confirm_password {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_Confirm_password", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_Email_address {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_Email_address", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_OpenId {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_OpenId", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_Password {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_Password", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_The_password_and_confirmation_password_do_not_match_ {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_The_password_and_confirmation_password_do_not_match_", resourceCulture);
+            }
+        }
+        
+        public static string RegisterViewModel_User_name {
+            get {
+                return ResourceManager.GetString("RegisterViewModel_User_name", resourceCulture);
+            }
+        }
+        
+        public static string SaveUnitOfWorkError {
+            get {
+                return ResourceManager.GetString("SaveUnitOfWorkError", resourceCulture);
+            }
+        }
+        
+        public static string SqlCe {
+            get {
+                return ResourceManager.GetString("SqlCe", resourceCulture);
+            }
+        }
+        
+        public static string SqlServer {
+            get {
+                return ResourceManager.GetString("SqlServer", resourceCulture);
             }
         }
     }

@@ -194,12 +194,15 @@ namespace EC
         /// </summary>
         private void RegisterTypeMappings()
         {
-            Mapper.CreateMap<Comment, CommentHistory>();
-            Mapper.CreateMap<Layout, LayoutHistory>();
-            Mapper.CreateMap<Page, PageHistory>();
-            Mapper.CreateMap<SiteSetting, SiteSettingHistory>();
-            Mapper.CreateMap<Tag, TagHistory>();
-            Mapper.CreateMap<User, UserHistory>();
+            Mapper.Initialize(cfg =>
+            {
+                cfg.CreateMap<Comment, CommentHistory>();
+                cfg.CreateMap<Layout, LayoutHistory>();
+                cfg.CreateMap<Page, PageHistory>();
+                cfg.CreateMap<SiteSetting, SiteSettingHistory>();
+                cfg.CreateMap<Tag, TagHistory>();
+                cfg.CreateMap<User, UserHistory>();
+            });
         }
     }
 }

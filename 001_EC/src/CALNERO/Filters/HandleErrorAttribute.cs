@@ -4,7 +4,7 @@ using System.Web;
 using System.Web.Mvc;
 using Elmah;
 
-namespace CALNERO.Filters {
+namespace EC.Filters {
     /// <summary>
     /// Exported so MEF can supply this filter in place of the MVC default.
     /// </summary>

@@ -1,7 +1,7 @@
 using System.Web;
 using System.Security.Principal;
 
-namespace CALNERO.Models {
+namespace EC.Models {
     /// <summary>
     /// The identity given to a user signed in through the external single sign-on login.
     /// </summary>

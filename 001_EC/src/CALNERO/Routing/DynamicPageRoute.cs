@@ -2,11 +2,11 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
-using CALNERO.Composition;
-using CALNERO.Data;
-using CALNERO.Models;
+using EC.Composition;
+using EC.Data;
+using EC.Models;
 
-namespace CALNERO.Routing {
+namespace EC.Routing {
     /// <summary>
     /// Sends a request to the blog's page view when its raw address matches the slug of a stored
     /// page.

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Policy;
 using System.Web;
 using System.Web.Mvc;
-using EC.Core.Extentions;
 using EC.Data;
 using EC.Models;
 

@@ -37,7 +37,7 @@ namespace EC.ViewModels
         /// </summary>
         [Display(Name = "RegisterViewModel_Confirm_password", ResourceType = typeof(ModelLocalization))]
         [DataType(DataType.Password)]
-        [Compare("Password", ErrorMessageResourceType = typeof(ModelLocalization), ErrorMessageResourceName = "RegisterViewModel_The_password_and_confirmation_password_do_not_match_")]
+        [System.Web.Mvc.Compare("Password", ErrorMessageResourceType = typeof(ModelLocalization), ErrorMessageResourceName = "RegisterViewModel_The_password_and_confirmation_password_do_not_match_")]
         public string ConfirmPassword { get; set; }
     }
 }

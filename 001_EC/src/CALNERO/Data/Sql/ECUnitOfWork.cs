@@ -1,7 +1,8 @@
 using System.ComponentModel.Composition;
-using CALNERO.Data.Sql.Base;
+using EC.Data.Sql.Base;
+using EC.Data.Repositories;
 
-namespace CALNERO.Data.Sql {
+namespace EC.Data.Sql {
     /// <summary>
     /// NonShared means every resolve gets a new unit of work with its own context. One unit must
     /// never be shared across requests.

@@ -1,10 +1,11 @@
-using CALNERO.Models;
+using EC.Models;
+using EC.Data.Repositories;
 
-namespace CALNERO.Data.Sql {
+namespace EC.Data.Sql {
     /// <summary>
     /// All page data access, including history, comes from the shared base repository.
     /// </summary>
-    public class PageRepository : CALNERO.Data.Sql.Base.RepositoryWithHistory<Page, PageHistory>, IPageRepository {
+    public class PageRepository : EC.Data.Sql.Base.RepositoryWithHistory<Page, PageHistory>, IPageRepository {
         public PageRepository(ECModelContext context) : base(context) { }
     }
 }

@@ -1,4 +1,5 @@
 using EC.Data.Sql.Base;
+using EC.Data.Repositories;
 using EC.Models;
 
 namespace EC.Data.Sql

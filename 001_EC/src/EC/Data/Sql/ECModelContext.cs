@@ -75,7 +75,7 @@ namespace EC.Data.Sql
             modelBuilder.Entity<Page>().HasKey(page => page.PageId);
 
             modelBuilder.Entity<Page>().Property(page => page.PageId).
-                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.DatabaseGeneratedOption.Identity);
+                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Identity);
 
 
             modelBuilder.Entity<Page>().Property(page => page.Title).
@@ -95,7 +95,7 @@ namespace EC.Data.Sql
             modelBuilder.Entity<Comment>().HasKey(comment => comment.CommentId);
 
             modelBuilder.Entity<Comment>().Property(comment => comment.CommentId).
-                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.DatabaseGeneratedOption.Identity);
+                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Identity);
 
             // Comment text is required, but its length is unbounded.
             modelBuilder.Entity<Comment>().Property(comment => comment.CommentHtml).
@@ -107,7 +107,7 @@ namespace EC.Data.Sql
             modelBuilder.Entity<Layout>().HasKey(layout => layout.LayoutId);
 
             modelBuilder.Entity<Layout>().Property(layout => layout.LayoutId).
-                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.DatabaseGeneratedOption.Identity);
+                HasDatabaseGeneratedOption(System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedOption.Identity);
 
             // Layout paths may hold up to 500 characters; longer values fail on save.
             modelBuilder.Entity<Layout>().Property(layout => layout.LayoutPath).

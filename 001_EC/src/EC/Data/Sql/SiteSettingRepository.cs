@@ -9,7 +9,7 @@ namespace EC.Data.Sql
 {
     public class SiteSettingRepository : RepositoryWithHistory<SiteSetting, SiteSettingHistory>, ISiteSettingRepository
     {
-        private const string CacheKey = "#ecBlog#SiteSettingKeys#";
+        internal const string CacheKey = "#ecBlog#SiteSettingKeys#";
 
         private static readonly object CacheLockObject = new object();
 

@@ -4,10 +4,10 @@ using System.ComponentModel.Composition;
 using System.Data.Entity;
 using System.Linq;
 using System.Reflection;
-using CALNERO.Data.Base;
-using CALNERO.Models;
+using EC.Data.Base;
+using EC.Models;
 
-namespace CALNERO.Data.Sql.Base
+namespace EC.Data.Sql.Base
 {
     /// <summary>
     /// NonShared gives each import its own instance, and with it its own context.
@@ -145,7 +145,7 @@ namespace CALNERO.Data.Sql.Base
         {
             // Every enum member name must match a public static property on ModelLocalization;
             // otherwise prop is null and the next line throws.
-            var prop = typeof(CALNERO.Properties.ModelLocalization).GetProperty(name, BindingFlags.Public | BindingFlags.Static);
+            var prop = typeof(EC.Properties.ModelLocalization).GetProperty(name, BindingFlags.Public | BindingFlags.Static);
             return (string)prop.GetValue(prop.DeclaringType, null);
         }
         #endregion

@@ -8,7 +8,6 @@ using System.Web.Mvc;
 
 using EC.Data;
 using EC.Data.Base;
-using EC.Data.Helpers;
 using EC.Filters;
 using EC.Models;
 using EC.Properties;
@@ -24,7 +23,7 @@ namespace EC.Areas.Admin.Controllers {
     /// releases.
     /// </summary>
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    [Authorize(PortalRole.Admin)]
+    [EC.Filters.Authorize(PortalRole.Admin)]
     [Export]
     public class LayoutController    : Controller {
         #region Fields

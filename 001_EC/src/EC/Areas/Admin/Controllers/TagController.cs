@@ -16,7 +16,7 @@ namespace EC.Areas.Admin.Controllers
     /// Tag controller
     /// </summary>
     [PartCreationPolicy(CreationPolicy.NonShared)]
-    [Authorize(PortalRole.Admin)]
+    [EC.Filters.Authorize(PortalRole.Admin)]
     [Export]
     public class TagController : Controller
     {

@@ -14,7 +14,7 @@ namespace EC.Areas.Admin.Controllers
     /// <summary>
     /// Controller.
     /// </summary>
-    [Authorize(PortalRole.Admin)]
+    [EC.Filters.Authorize(PortalRole.Admin)]
     [Export]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class UserController : Controller

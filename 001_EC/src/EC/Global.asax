@@ -1,0 +1,1 @@
+<%@ Application Codebehind="MvcApplication.cs" Inherits="EC.MvcApplication" Language="C#" %>

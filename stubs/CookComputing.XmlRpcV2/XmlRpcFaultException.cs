@@ -1,0 +1,24 @@
+// Stand-in for XML-RPC.NET (CookComputing.XmlRpc): the exception a service method throws to answer
+// with a given XML-RPC fault.
+using System;
+
+namespace CookComputing.XmlRpc
+{
+    /// <summary>
+    /// Thrown by a service method, it becomes a &lt;fault&gt; response with this code and string.
+    /// </summary>
+    [Serializable]
+    public class XmlRpcFaultException : Exception
+    {
+        public XmlRpcFaultException(int faultCode, string faultString)
+            : base(faultString)
+        {
+            FaultCode = faultCode;
+            FaultString = faultString;
+        }
+
+        public int FaultCode { get; }
+
+        public string FaultString { get; }
+    }
+}
