@@ -25,6 +25,9 @@ namespace System.Data.SqlServerCe
         private static readonly DbProviderServices Sqlite =
             (DbProviderServices)((IServiceProvider)SQLiteProviderFactory.Instance).GetService(typeof(DbProviderServices));
 
+        private static readonly Lazy<DbProviderManifest> Manifest =
+            new Lazy<DbProviderManifest>(() => new SqlCeProviderManifest(Sqlite.GetProviderManifest(SqliteManifestToken)));
+
         private SqlCeProviderServices()
         {
             AddDependencyResolver(new SingletonDependencyResolver<Func<MigrationSqlGenerator>>(
@@ -38,12 +41,13 @@ namespace System.Data.SqlServerCe
 
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken)
         {
-            return Sqlite.GetProviderManifest(SqliteManifestToken);
+            return Manifest.Value;
         }
 
         protected override DbCommandDefinition CreateDbCommandDefinition(DbProviderManifest providerManifest, DbCommandTree commandTree)
         {
-            return new CommandDefinition(Sqlite.CreateCommandDefinition(providerManifest, commandTree));
+            // SQLite's SQL generator needs its own manifest.
+            return new CommandDefinition(Sqlite.CreateCommandDefinition(Sqlite.GetProviderManifest(SqliteManifestToken), commandTree));
         }
 
         protected override bool DbDatabaseExists(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)

@@ -180,7 +180,7 @@ CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_TABLE_CONSTRAINTS AS
                 if (string.Equals(c.Name, rowidKey, StringComparison.OrdinalIgnoreCase))
                     parts.Add(Quote(c.Name) + " INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL");
                 else
-                    parts.Add(Quote(c.Name) + " " + c.Type + (c.NotNull ? " NOT NULL" : string.Empty) + (c.Default != null ? " DEFAULT " + c.Default : string.Empty));
+                    parts.Add(Quote(c.Name) + " " + c.Type + (c.NotNull ? " NOT NULL" : string.Empty) + (c.Default != null ? " DEFAULT (" + c.Default + ")" : string.Empty));
             }
             if (keyColumns.Count > 0 && rowidKey == null)
                 parts.Add("PRIMARY KEY (" + string.Join(", ", keyColumns.Select(Quote)) + ")");

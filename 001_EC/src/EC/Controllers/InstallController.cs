@@ -313,9 +313,9 @@ namespace EC.Controllers
         private static string GetSqlCeFilePath(string connectionString)
         {
             var path = connectionString.Replace("|DataDirectory|", AppDomain.CurrentDomain.GetData("DataDirectory").ToString());
-            var start = path.IndexOf(@":\", StringComparison.Ordinal) - 1;
+            var start = path.IndexOf('=') + 1;
             var lenght = path.ToLower().IndexOf(@".sdf", StringComparison.Ordinal) - start + 4;
-            path = path.Substring(start, lenght);
+            path = path.Substring(start, lenght).Trim();
             return path;
         }
     }

@@ -22,15 +22,15 @@ namespace EC.Migrations
                     c => new
                         {
                             CommentId = c.Int(nullable: false, identity: true),
-                            Name = c.String(nullable: false, maxLength: 20),
+                            UserName = c.String(nullable: false, maxLength: 20),
                             Email = c.String(nullable: false, maxLength: 50),
-                            HomePage = c.String(maxLength: 50),
-                            IsPublished = c.Boolean(nullable: false),
-                            Content = c.String(nullable: false, maxLength: 4000),
+                            Web = c.String(maxLength: 50),
+                            SendResponseMail = c.Boolean(nullable: false),
+                            CommentHtml = c.String(nullable: false, maxLength: 4000),
                             PageId = c.Int(nullable: false),
-                            IsDeleted = c.Boolean(nullable: false),
-                            DateCreated = c.DateTime(nullable: false),
-                            DateUpdated = c.DateTime(nullable: false),
+                            IsPublished = c.Boolean(nullable: false),
+                            LastChanged = c.DateTime(nullable: false),
+                            Created = c.DateTime(nullable: false),
                         })
                     .PrimaryKey(t => t.CommentId)
                     .ForeignKey("Pages", t => t.PageId)
@@ -44,9 +44,9 @@ namespace EC.Migrations
                     c => new
                         {
                             LayoutId = c.Int(nullable: false, identity: true),
-                            Name = c.String(nullable: false, maxLength: 500),
-                            Description = c.String(nullable: false, maxLength: 4000),
-                            File = c.String(nullable: false, maxLength: 255),
+                            LayoutPath = c.String(nullable: false, maxLength: 500),
+                            CssPath = c.String(nullable: false, maxLength: 4000),
+                            Name = c.String(nullable: false, maxLength: 255),
                         })
                     .PrimaryKey(t => t.LayoutId);
             }
@@ -61,16 +61,16 @@ namespace EC.Migrations
                         {
                             PageId = c.Int(nullable: false, identity: true),
                             Title = c.String(nullable: false, maxLength: 255),
-                            Alias = c.String(nullable: false, maxLength: 255),
-                            Description = c.String(),
+                            Slug = c.String(nullable: false, maxLength: 255),
+                            ContentHtml = c.String(),
                             LayoutId = c.Int(nullable: false),
-                            IsPublished = c.Boolean(nullable: false),
-                            IsCommentEnabled = c.Boolean(nullable: false),
-                            DatePublished = c.DateTime(nullable: false),
-                            DateCreated = c.DateTime(nullable: false),
-                            DateUpdated = c.DateTime(nullable: false),
-                            IsDeleted = c.Boolean(nullable: false),
-                            Content = c.String(),
+                            IsCommentable = c.Boolean(nullable: false),
+                            IsPublish = c.Boolean(nullable: false),
+                            LastChanged = c.DateTime(nullable: false),
+                            Published = c.DateTime(nullable: false),
+                            Created = c.DateTime(nullable: false),
+                            ShowPostList = c.Boolean(nullable: false),
+                            Summary = c.String(),
                         })
                     .PrimaryKey(t => t.PageId)
                     .ForeignKey("Layouts", t => t.LayoutId)
@@ -84,8 +84,8 @@ namespace EC.Migrations
                     c => new
                         {
                             TagId = c.Int(nullable: false, identity: true),
-                            Name = c.String(nullable: false, maxLength: 50),
-                            Slug = c.String(nullable: false, maxLength: 50),
+                            TagName = c.String(nullable: false, maxLength: 50),
+                            TagSlug = c.String(nullable: false, maxLength: 50),
                         })
                     .PrimaryKey(t => t.TagId);
             }
@@ -97,10 +97,10 @@ namespace EC.Migrations
                     c => new
                         {
                             UserId = c.Int(nullable: false, identity: true),
-                            Name = c.String(nullable: false, maxLength: 4000),
-                            Email = c.String(nullable: false, maxLength: 50),
-                            Password = c.String(nullable: false, maxLength: 100),
-                            Content = c.String(maxLength: 4000),
+                            Username = c.String(nullable: false, maxLength: 4000),
+                            FullName = c.String(nullable: false, maxLength: 50),
+                            Email = c.String(nullable: false, maxLength: 100),
+                            PortalRole_Value = c.String(maxLength: 4000),
                         })
                     .PrimaryKey(t => t.UserId);
             }
@@ -115,7 +115,7 @@ namespace EC.Migrations
                         {
                             OpenIdId = c.Int(nullable: false, identity: true),
                             UserId = c.Int(nullable: false),
-                            Host = c.String(maxLength: 4000),
+                            OpenIdUrl = c.String(maxLength: 4000),
                         })
                     .PrimaryKey(t => t.OpenIdId)
                     .ForeignKey("Users", t => t.UserId)
@@ -129,8 +129,8 @@ namespace EC.Migrations
                     c => new
                         {
                             SiteSettingId = c.Int(nullable: false, identity: true),
-                            Name = c.String(maxLength: 4000),
-                            Value = c.String(maxLength: 4000),
+                            SettingKey = c.String(maxLength: 4000),
+                            SettingValue = c.String(maxLength: 4000),
                         })
                     .PrimaryKey(t => t.SiteSettingId);
             }

@@ -87,11 +87,14 @@ namespace EC.API.MetaWeblog
 
                 // Comments are not removed by cascade, and the page's tag links go with the tags
                 // cleared here.
-                foreach (Comment comment in page.Comments.ToList())
+                foreach (Comment comment in (page.Comments ?? new List<Comment>()).ToList())
                 {
                     unitOfWork.CommentRepository.Delete(comment);
                 }
-                page.Tags.Clear();
+                if (page.Tags != null)
+                {
+                    page.Tags.Clear();
+                }
                 unitOfWork.PageRepository.Delete(page);
                 unitOfWork.Save();
                 return true;
@@ -190,6 +193,10 @@ namespace EC.API.MetaWeblog
                 }
                 if (post.categories != null)
                 {
+                    if (page.Tags == null)
+                    {
+                        page.Tags = new List<Tag>();
+                    }
                     page.Tags.Clear();
                     foreach (Tag tag in TagsFor(unitOfWork, post.categories))
                     {
