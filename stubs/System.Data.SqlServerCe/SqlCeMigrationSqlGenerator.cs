@@ -101,7 +101,9 @@ namespace System.Data.SqlServerCe
             var createIndex = operation as CreateIndexOperation;
             if (createIndex != null)
             {
-                yield return "CREATE " + (createIndex.IsUnique ? "UNIQUE " : string.Empty) + "INDEX " +
+                // IF NOT EXISTS: V2's model snapshot comes from EF 4.3, which recorded no indexes, so EF 6's automatic
+                // migration asks again for the foreign key indexes that V2 already created under the same names.
+                yield return "CREATE " + (createIndex.IsUnique ? "UNIQUE " : string.Empty) + "INDEX IF NOT EXISTS " +
                     SqlCeSchema.Quote(IndexName(createIndex.Table, createIndex.Name)) + " ON " + Table(createIndex.Table) +
                     " (" + string.Join(", ", createIndex.Columns.Select(SqlCeSchema.Quote)) + ")";
                 yield break;
