@@ -41,10 +41,10 @@ namespace Telerik.Web.Mvc.UI
         /// <summary>Answers the path (a ContentPaths entry when empty) or throws 403 when it is outside ContentPaths.</summary>
         private string Authorize(string path)
         {
-            var roots = ContentPaths.Select(p => VirtualPathUtility.AppendTrailingSlash(VirtualPathUtility.ToAbsolute(p))).ToList();
+            var roots = ContentPaths.Select(p => VirtualPathUtility.AppendTrailingSlash(VirtualPathUtility.ToAbsolute(p, Request.ApplicationPath))).ToList();
             if (string.IsNullOrEmpty(path))
                 return roots[0];
-            var absolute = VirtualPathUtility.AppendTrailingSlash(VirtualPathUtility.ToAbsolute(path));
+            var absolute = VirtualPathUtility.AppendTrailingSlash(VirtualPathUtility.ToAbsolute(path, Request.ApplicationPath));
             if (absolute.Contains("..") || !roots.Any(r => absolute.StartsWith(r, StringComparison.OrdinalIgnoreCase)))
                 throw new HttpException(403, "The path is outside the content folders.");
             return absolute;

@@ -141,6 +141,7 @@ namespace EC.Tests
                     "<member><name>description</name><value>&lt;p&gt;Body&lt;/p&gt;</value></member>" +
                     "<member><name>categories</name><value><array><data><value>bloging</value></data></array></value></member></struct>") +
                 Param("<boolean>1</boolean>"));
+            Assert.Null(created.Element("fault"));
             string id = created.Element("params").Element("param").Element("value").Value;
 
             Post post = service.GetPost(id, user, password);

@@ -29,6 +29,7 @@ namespace EC
         public static void RegisterGlobalFilters(GlobalFilterCollection filters)
         {
             filters.Add(new Filters.HandleErrorAttribute());
+            filters.Add(new ActionNameCasingFilter());
         }
 
         /// <summary>
@@ -114,14 +115,14 @@ namespace EC
             routes.MapRoute("BlogPost", "post/" + slugUrlFormat + urlSuffix, new { controller = "Blog", action = "BlogPost" });
             
             /* NOTES:
+               ex: /67
+            */
+            routes.MapRoute( "Default", "{pageNo}" + urlSuffix, new { controller = "Blog", action = "BlogPosts", pageNo = 1 }, new { pageNo = @"\d*" });
+
+            /* NOTES:
                Dynamic page url
              */
             routes.MapRoute("DefaultSlug", "{pageSlug}" + urlSuffix, new { controller = "Blog", action = "DynamicPageSlug" });
-
-            /* NOTES:
-               ex: /67
-            */
-            routes.MapRoute( "Default", "{pageNo}" + urlSuffix, new { controller = "Blog", action = "BlogPosts", pageNo = 1 });
 
             // NOTES:
             // Default controller/action route, falling back to WidgetController.TagList()

@@ -67,6 +67,7 @@ namespace EC.Controllers
             // looks up. No security question or answer is set, and the account is created
             // approved.
             provider.CreateUser(userName, password, email, null, null, true, StringToGuid(openId), out createStatus);
+            if (createStatus != MembershipCreateStatus.Success) return createStatus;
 
             // The role name is the enum member name, and the role is created the first time it is
             // needed.

@@ -256,6 +256,7 @@ namespace EC.Controllers
             // reader cannot publish their own comment by posting the field.
             viewModel.Comment.IsPublished = new Comment().IsPublished;
             unitOfWork.CommentRepository.Create(viewModel.Comment);
+            unitOfWork.Save();
             var sendAlertMail = bool.Parse(unitOfWork.SiteSettingRepository[SiteSettingKey.SendAlertMailOnNewComment]);
             if (sendAlertMail)
             {

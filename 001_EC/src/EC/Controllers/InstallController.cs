@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
+using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using EC.Data.Sql;
@@ -89,6 +90,7 @@ namespace EC.Controllers
                 string path = Path.Combine(AppDomain.CurrentDomain.GetData("DataDirectory").ToString(), "install.txt");
                 var installStr = json.Serialize(viewModel);
                 System.IO.File.WriteAllText(path, installStr);
+                HttpRuntime.UnloadAppDomain();
                 return Json(ModelLocalization.InstalationFirstStepOk, JsonRequestBehavior.AllowGet);
             }
             catch (Exception ex)

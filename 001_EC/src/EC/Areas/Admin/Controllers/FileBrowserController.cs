@@ -177,7 +177,7 @@ namespace EC.Areas.Admin.Controllers
                 .Select(c=>new ServerFile
                     {
                         IsDirectory = true,
-                        Name = c.Replace(baseDirectory,string.Empty).Replace("\\",string.Empty), //remove parent path, leave directory name, it will be used in TreeViewItem Text property
+                        Name = Path.GetFileName(c), //remove parent path, leave directory name, it will be used in TreeViewItem Text property
                         FullPath = Path.Combine(baseDirectory,c) //leave the parent path
                     })
                 .ToList();
@@ -186,7 +186,7 @@ namespace EC.Areas.Admin.Controllers
                 .Select(c => new ServerFile
                     {
                         IsDirectory = false,
-                        Name = c.Replace(baseDirectory, string.Empty).Replace("\\", string.Empty), //remove parent path, leave the filename, it will be used in TreeViewItem Text property
+                        Name = Path.GetFileName(c), //remove parent path, leave the filename, it will be used in TreeViewItem Text property
                         FullPath = Path.Combine(baseDirectory, c) //leave the parent path
                     });
 

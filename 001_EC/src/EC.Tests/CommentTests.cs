@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+using EC.Controllers;
+using EC.Data;
+using EC.Data.Infrastructure;
+using EC.Models;
+using EC.Properties;
+using EC.ViewModels;
+using Recaptcha;
+using Xunit;
+
+namespace EC.Tests
+{
+    public class CommentTests
+    {
+        public CommentTests()
+        {
+            TestSite.Install();
+            // Razor views compile only inside a web host, so the mail body comes from MailView. The
+            // view engines' first use reads web.config when a request is current: none may be.
+            HttpContext.Current = null;
+            if (!ViewEngines.Engines.OfType<MailView>().Any())
+                ViewEngines.Engines.Insert(0, new MailView());
+        }
+
+        [Fact]
+        public void RightAnswerStoresTheCommentUnpublishedWithItsHistory()
+        {
+            var pageId = PageId();
+
+            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(pageId, "stored"), Answer(true));
+
+            Assert.Equal(ModelLocalization.NewComment_Sended, ((NewCommentViewModel)result.Model).Message);
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+            {
+                var comment = unitOfWork.CommentRepository.Get().Single(c => c.CommentHtml == "stored");
+                Assert.Equal(pageId, comment.PageId);
+                Assert.False(comment.IsPublished);
+                var history = unitOfWork.CreateHistoryRepository<CommentHistory>().Get().Single(c => c.CommentHtml == "stored");
+                Assert.Equal(comment.CommentId, history.CommentId);
+                Assert.Equal(CrudOperation.Create.ToString(), history.Operation.Value);
+            }
+        }
+
+        [Fact]
+        public void WrongOrReusedAnswerStoresNothingAndGivesTheInvalidMessage()
+        {
+            var challenge = Challenge();
+            Assert.False(Validate(challenge.Key, (challenge.Value + 1).ToString()));
+            // Each challenge is answered once: the right answer to a used challenge is refused too.
+            Assert.False(Validate(challenge.Key, challenge.Value.ToString()));
+
+            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "refused"), false);
+
+            Assert.Equal(ModelLocalization.NewComment_Invalid, ((NewCommentViewModel)result.Model).Message);
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+                Assert.False(unitOfWork.CommentRepository.Get().Any(c => c.CommentHtml == "refused"));
+        }
+
+        [Theory]
+        [InlineData(false, 0)]
+        [InlineData(true, 1)]
+        public void AlertMailIsSentOnlyWhenSendAlertMailOnNewCommentIsTrue(bool send, int mails)
+        {
+            using (var listener = new SmtpListener())
+            {
+                Settings(listener, "SendAlertMailOnNewComment", send.ToString(), "CommentAlertEMail", "alert@example.com");
+
+                TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "alert " + send), true);
+
+                Assert.Equal(mails, listener.Mails.Count);
+                if (send)
+                    Assert.Contains("To: alert@example.com", listener.Mails[0]);
+            }
+        }
+
+        [Fact]
+        public void ContactMailReachesTheListenerWithTheMailView()
+        {
+            using (var listener = new SmtpListener())
+            {
+                Settings(listener, "CommentAlertEMail", "author@example.com");
+                var controller = TestSite.Controller<BlogController>("/Blog/Contact");
+
+                controller.Contact(new ContactViewModel { Name = "Reader", Email = "reader@example.com", Title = "Hello", Message = "A question" }, Answer(true));
+
+                Assert.Equal(ModelLocalization.BlogController_Contact_Message_has_been_send, controller.ViewBag.Status);
+                var mail = listener.Mails.Single();
+                Assert.Contains("To: author@example.com", mail);
+                Assert.Contains("Subject: Hello", mail);
+                var body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\r\n\r\n")).Trim()));
+                Assert.Equal("Contact|http://127.0.0.1|Reader ( reader@example.com ) : " + Environment.NewLine + "A question", body);
+            }
+        }
+
+        [Fact]
+        public void ContactWithAnInvalidFormOrAnswerSendsNoMail()
+        {
+            using (var listener = new SmtpListener())
+            {
+                Settings(listener, "CommentAlertEMail", "author@example.com");
+                var controller = TestSite.Controller<BlogController>("/Blog/Contact");
+                var model = new ContactViewModel { Email = "reader@example.com", Title = "Hello", Message = "A question" };
+                var metadata = ModelMetadataProviders.Current.GetMetadataForType(() => model, typeof(ContactViewModel));
+                foreach (var error in ModelValidator.GetModelValidator(metadata, controller.ControllerContext).Validate(null))
+                    controller.ModelState.AddModelError(error.MemberName, error.Message);
+
+                controller.Contact(model, true);
+
+                Assert.Equal(ModelLocalization.ContactViewModel_Name_You_need_to_fill_in_a_name, controller.ModelState["Name"].Errors.Single().ErrorMessage);
+                model.Name = "Reader";
+                controller = TestSite.Controller<BlogController>("/Blog/Contact");
+                controller.Contact(model, Answer(false));
+                Assert.Null(controller.ViewBag.Status);
+                Assert.Empty(listener.Mails);
+            }
+        }
+
+        private static long PageId()
+        {
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+                return unitOfWork.PageRepository.Get().Single(c => c.Slug == "wellcome-ec-blog").PageId;
+        }
+
+        private static NewCommentViewModel NewComment(long pageId, string text)
+        {
+            return new NewCommentViewModel { PageId = pageId, Comment = new Comment { UserName = "reader", Email = "reader@example.com", CommentHtml = text, IsPublished = true } };
+        }
+
+        private static void Settings(SmtpListener listener, params string[] keysAndValues)
+        {
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+            {
+                var values = new Dictionary<string, string> { { "EmailHost", "127.0.0.1" }, { "EmailPort", listener.Port.ToString() } };
+                for (var i = 0; i < keysAndValues.Length; i += 2)
+                    values[keysAndValues[i]] = keysAndValues[i + 1];
+                foreach (var value in values)
+                    unitOfWork.SiteSettingRepository.Get().First(c => c.SettingKey == value.Key).SettingValue = value.Value;
+                unitOfWork.Save();
+            }
+            ConfigurationProvider.DestoryCacheDependency();
+        }
+
+        /// <summary>The challenge the captcha helper shows (its id) and the sum it asks for.</summary>
+        private static KeyValuePair<string, int> Challenge()
+        {
+            var match = Regex.Match(RecaptchaControlMvc.GenerateCaptcha(null).ToString(), @"(\d) \+ (\d) =.*value=""(\w+)""");
+            return new KeyValuePair<string, int>(match.Groups[3].Value, int.Parse(match.Groups[1].Value) + int.Parse(match.Groups[2].Value));
+        }
+
+        private static bool Answer(bool right)
+        {
+            var challenge = Challenge();
+            return Validate(challenge.Key, (right ? challenge.Value : challenge.Value + 1).ToString());
+        }
+
+        /// <summary>What CaptchaValidator hands the action for a posted challenge and answer.</summary>
+        private static bool Validate(string challenge, string answer)
+        {
+            var form = new NameValueCollection { { "recaptcha_challenge_field", challenge }, { "recaptcha_response_field", answer } };
+            var context = new ActionExecutingContext { HttpContext = new FormContext(form), ActionParameters = new Dictionary<string, object>() };
+            new CaptchaValidatorAttribute().OnActionExecuting(context);
+            return (bool)context.ActionParameters["captchaValid"];
+        }
+
+        private sealed class FormContext : HttpContextBase
+        {
+            private readonly FormRequest request = new FormRequest();
+
+            public FormContext(NameValueCollection form)
+            {
+                request.Posted = form;
+            }
+
+            public override HttpRequestBase Request { get { return request; } }
+        }
+
+        private sealed class FormRequest : HttpRequestBase
+        {
+            public NameValueCollection Posted;
+
+            public override NameValueCollection Form { get { return Posted; } }
+        }
+
+        /// <summary>Renders the mail's model in place of Views/Blog/Mail.cshtml.</summary>
+        private sealed class MailView : IViewEngine, IView
+        {
+            public ViewEngineResult FindPartialView(ControllerContext controllerContext, string partialViewName, bool useCache)
+            {
+                return partialViewName == "Mail" ? new ViewEngineResult(this, this) : new ViewEngineResult(new string[0]);
+            }
+
+            public ViewEngineResult FindView(ControllerContext controllerContext, string viewName, string masterName, bool useCache)
+            {
+                return new ViewEngineResult(new string[0]);
+            }
+
+            public void ReleaseView(ControllerContext controllerContext, IView view)
+            {
+            }
+
+            public void Render(ViewContext viewContext, TextWriter writer)
+            {
+                var mail = (MailViewModel)viewContext.ViewData.Model;
+                writer.Write(mail.PageTitle + "|" + mail.PageUrl + "|" + mail.Message);
+            }
+        }
+
+        /// <summary>An SMTP server on 127.0.0.1 that keeps the text of each mail it is given.</summary>
+        private sealed class SmtpListener : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            public readonly List<string> Mails = new List<string>();
+
+            public SmtpListener()
+            {
+                listener.Start();
+                new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+            private void Serve()
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            var reader = new StreamReader(client.GetStream());
+                            var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                            writer.WriteLine("220 127.0.0.1");
+                            for (var line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
+                            {
+                                if (line.StartsWith("DATA"))
+                                {
+                                    writer.WriteLine("354 go on");
+                                    var mail = new StringBuilder();
+                                    for (line = reader.ReadLine(); line != "."; line = reader.ReadLine())
+                                        mail.Append(line).Append("\r\n");
+                                    Mails.Add(mail.ToString());
+                                }
+                                writer.WriteLine("250 OK");
+                            }
+                            writer.WriteLine("221 bye");
+                        }
+                }
+                catch (SocketException)
+                {
+                    // Dispose stopped the listener.
+                }
+            }
+
+            public void Dispose()
+            {
+                listener.Stop();
+            }
+        }
+    }
+}

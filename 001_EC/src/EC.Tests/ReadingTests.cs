@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Mvc;
+using System.Xml.Linq;
+using EC.API.HttpHandlers;
+using EC.Controllers;
+using EC.Data;
+using EC.Extensions;
+using EC.Filters;
+using EC.Models;
+using EC.ViewModels;
+using Xunit;
+
+namespace EC.Tests
+{
+    /// <summary>
+    /// Reading the blog (jobs 2 to 7, 10, 11, 12, 14 and 27) on the installed test site.
+    /// </summary>
+    public class ReadingTests
+    {
+        private const string PostSlug = "wellcome-ec-blog";
+
+        public ReadingTests()
+        {
+            TestSite.Install();
+        }
+
+        private static IECUnitOfWork UnitOfWork()
+        {
+            return DependencyResolver.Current.GetService<IECUnitOfWork>();
+        }
+
+        private static DynamicPagesViewModel List(ActionResult result)
+        {
+            return (DynamicPagesViewModel)((ViewResult)result).Model;
+        }
+
+        /// <summary>What a request to page answers when write fills its response.</summary>
+        private static string Answer(string page, Action<HttpContext> write)
+        {
+            var output = new StringWriter();
+            var context = new HttpContext(new SimpleWorkerRequest(page, "", output));
+            write(context);
+            context.Response.Flush();
+            return output.ToString().TrimStart('\uFEFF');
+        }
+
+        [Fact]
+        public void HomeListsThePublishedPosts()
+        {
+            var controller = TestSite.Controller<BlogController>("/");
+            Assert.Equal("BlogPosts", controller.RouteData.Values["action"]);
+
+            var model = List(controller.BlogPosts());
+
+            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.DoesNotContain("/custom-page", model.Pages.Select(c => c.Slug));
+            Assert.Equal("Default Layout", model.Layout.Name);
+            Assert.False(model.ShowPrevious);
+            Assert.Equal("page", model.Paging);
+            Assert.Null(model.FilterDescription);
+        }
+
+        [Fact]
+        public void PagingRoundsThePageCountUp()
+        {
+            var controller = TestSite.Controller<BlogController>("/page/2");
+            Assert.Equal("2", controller.RouteData.Values["pageNo"]);
+
+            var model = List(controller.DynamicPages(new List<Page>(), 21, 2, 10, "page", "Post archive"));
+            Assert.Equal(3, model.TotalPage);
+            Assert.True(model.ShowPrevious);
+            Assert.True(model.ShowNext);
+            Assert.Equal("Post archive - Page 2 / 3", model.FilterDescription);
+
+            model = List(controller.DynamicPages(new List<Page>(), 20, 2, 10, "page", ""));
+            Assert.Equal(2, model.TotalPage);
+            Assert.False(model.ShowNext);
+        }
+
+        [Fact]
+        public void PostAddressShowsThePostWithItsTagsInItsLayout()
+        {
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
+            var controller = TestSite.Controller<BlogController>("/post/" + published.Year + "/" + published.Month + "/" + PostSlug);
+            Assert.Equal("BlogPost", controller.RouteData.Values["action"]);
+
+            var result = (ViewResult)controller.BlogPost(published.Year, published.Month, null, PostSlug);
+
+            Assert.Equal("DynamicPage", result.ViewName);
+            var page = (Page)result.Model;
+            Assert.Equal("~/Views/Shared/_Layout.cshtml", page.Layout.LayoutPath);
+            Assert.Equal("~/Content/Layout.css", page.Layout.CssPath);
+            Assert.Equal(new[] { "bloging", "next step" }, page.Tags.Select(c => c.TagName).OrderBy(c => c));
+        }
+
+        [Fact]
+        public void PostSlugMatchingNoneOrSeveralPagesRedirectsToSearch()
+        {
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
+            var controller = TestSite.Controller<BlogController>();
+
+            // "-" is in the slugs of the post, "/custom-page" and "/date-archive".
+            foreach (var slug in new[] { "no-such-post", "-" })
+            {
+                var result = (RedirectToRouteResult)controller.BlogPost(published.Year, published.Month, null, slug);
+                Assert.Equal("Search", result.RouteValues["action"]);
+                Assert.Equal(slug, result.RouteValues["searchKey"]);
+            }
+        }
+
+        [Fact]
+        public void PageAddressShowsThePageThatLoadsItsWidget()
+        {
+            var controller = TestSite.Controller<BlogController>("/archive");
+            Assert.Equal("DynamicPageSlug", controller.RouteData.Values["action"]);
+
+            var page = (Page)((ViewResult)controller.DynamicPageSlug((string)controller.RouteData.Values["pageSlug"])).Model;
+
+            Assert.Equal("Tags", page.Title);
+            Assert.Contains("$('#tagList').load('/widget/taglist')", page.ContentHtml);
+        }
+
+        [Fact]
+        public void PageShowsOnlyItsPublishedComments()
+        {
+            var unitOfWork = UnitOfWork();
+            var pageId = unitOfWork.PageRepository.Get().First(c => c.Slug == "/custom-page").PageId;
+            foreach (var published in new[] { true, false })
+            {
+                unitOfWork.CommentRepository.Create(new Comment { PageId = pageId, IsPublished = published, UserName = "reader", Email = "reader@example.com", CommentHtml = "published " + published });
+            }
+            unitOfWork.Save();
+
+            var page = (Page)((ViewResult)TestSite.Controller<BlogController>("/custom-page").DynamicPageSlug("/custom-page")).Model;
+
+            Assert.Contains("published True", page.Comments.Select(c => c.CommentHtml));
+            Assert.All(page.Comments, c => Assert.True(c.IsPublished));
+        }
+
+        [Fact]
+        public void LowerCaseAddressFindsTheDeclaredViewNames()
+        {
+            var controller = TestSite.Controller<WidgetController>("/widget/taglistbydate");
+            var action = new ReflectedControllerDescriptor(typeof(WidgetController)).FindAction(controller.ControllerContext, "taglistbydate");
+            var context = new ActionExecutingContext(controller.ControllerContext, action, new Dictionary<string, object>());
+
+            new ActionNameCasingFilter().OnActionExecuting(context);
+
+            Assert.Equal("Widget", controller.RouteData.Values["controller"]);
+            Assert.Equal("TagListByDate", controller.RouteData.Values["action"]);
+        }
+
+        [Fact]
+        public void TagShowsItsPostsUnderTheTagArchiveHeading()
+        {
+            var controller = TestSite.Controller<BlogController>("/category/bloging");
+            Assert.Equal("TagPosts", controller.RouteData.Values["action"]);
+
+            var model = List(controller.TagPosts("bloging"));
+
+            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.DoesNotContain("/custom-page", model.Pages.Select(c => c.Slug));
+            Assert.StartsWith("Tag archive: bloging - Page 1 / ", model.FilterDescription);
+            Assert.Equal("category/bloging", model.Paging);
+        }
+
+        [Fact]
+        public void MonthShowsItsPosts()
+        {
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
+            var controller = TestSite.Controller<BlogController>("/archive/" + published.Year + "/" + published.Month);
+            Assert.Equal("BlogPostArchives", controller.RouteData.Values["action"]);
+
+            var model = List(controller.BlogPostArchives(published.Year, published.Month));
+
+            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.StartsWith("Date archive: " + published.Year + " / " + published.Month + " - Page 1 / ", model.FilterDescription);
+            Assert.Empty(List(controller.BlogPostArchives(published.Year - 1, published.Month)).Pages);
+        }
+
+        [Fact]
+        public void SearchFindsPostsByContentAndTheBrowserFindsTheSearch()
+        {
+            var controller = TestSite.Controller<BlogController>("/search/instalation");
+            Assert.Equal("Search", controller.RouteData.Values["action"]);
+
+            var model = List(controller.Search("instalation"));
+            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.StartsWith("Search results for: instalation - Page 1 / ", model.FilterDescription);
+            Assert.Equal("BlogPosts", ((RedirectToRouteResult)controller.Search("")).RouteValues["action"]);
+
+            var openSearch = XDocument.Parse(Answer("opensearch.axd", new OpenSearchHandler().ProcessRequest));
+            XNamespace ns = "http://a9.com/-/spec/opensearch/1.1/";
+            Assert.Equal("Test blog", openSearch.Root.Element(ns + "ShortName").Value);
+            Assert.Equal("http://127.0.0.1/Blog/Search?searchKey={searchTerms}", openSearch.Root.Element(ns + "Url").Attribute("template").Value);
+        }
+
+        [Fact]
+        public void FeedIsRssOfThePublishedPosts()
+        {
+            var result = TestSite.Controller<RssController>("/feed").Feed();
+
+            Assert.Equal("application/rss+xml", result.ContentType);
+            var rss = XDocument.Parse(result.Content).Root;
+            Assert.Equal("2.0", rss.Attribute("version").Value);
+            var titles = rss.Descendants("item").Select(c => c.Element("title").Value).ToList();
+            Assert.Contains("Wellcome ecBlog", titles);
+            Assert.DoesNotContain("Custom Page", titles);
+            Assert.InRange(titles.Count, 1, 10);
+        }
+
+        [Fact]
+        public void SitemapListsTheHomePageAndEveryPublishedPage()
+        {
+            var controller = TestSite.Controller<RssController>("/sitemap.xml");
+            Assert.Equal("SiteMap", controller.RouteData.Values["action"]);
+
+            var sitemap = Answer("sitemap.xml", c => controller.SiteMap().ExecuteResult(new ControllerContext(new HttpContextWrapper(c), controller.RouteData, controller)));
+
+            XNamespace ns = "http://www.sitemaps.org/schemas/sitemap/0.9";
+            var locations = XDocument.Parse(sitemap).Root.Elements(ns + "url").Select(c => c.Element(ns + "loc").Value).ToList();
+            Assert.Equal("http://127.0.0.1", locations[0]);
+            Assert.Equal(1 + UnitOfWork().PageRepository.Get().Count(c => c.IsPublish && c.Published < DateTime.Now), locations.Count);
+        }
+
+        [Fact]
+        public void PostAddressesFollowTheSlugUrlFormat()
+        {
+            var controller = TestSite.Controller<BlogController>();
+            var published = new DateTime(2011, 3, 5);
+
+            // The setting SlugUrlFormat is "{year}/{month}/{slug}"; a slug with "/" skips it.
+            Assert.Equal("http://127.0.0.1/post/2011/3/Intro", controller.Url.GetSlugUrl(published, "Intro"));
+            Assert.Equal("http://127.0.0.1/post/2011/3/intro#comments", controller.Url.GetSlugUrl(published, "intro", "comments"));
+            Assert.Equal("http://127.0.0.1/post/2011/intro", controller.Url.GetSlugUrl(published, "2011/intro"));
+
+            var page = new Page { Slug = "Intro", Published = published, LastModified = published };
+            var sitemap = Answer("sitemap.xml", c => new SitemapActionResult("http://site", new List<Page> { page }, "{SiteUrl}/post/{Year}/{Month}/{Day}/{slug}", ".html")
+                .ExecuteResult(new ControllerContext(new HttpContextWrapper(c), controller.RouteData, controller)));
+            Assert.Contains("<loc>http://site/post/2011/3/5/Intro.html</loc><lastmod>2011-03-05</lastmod>", sitemap);
+        }
+
+        [Fact]
+        public void RsdNamesTheMetaWeblogApi()
+        {
+            var rsd = XDocument.Parse(Answer("rsd.axd", new RsdHandler().ProcessRequest));
+
+            var api = rsd.Descendants("api").Single();
+            Assert.Equal("MetaWeblog", api.Attribute("name").Value);
+            Assert.Equal("http://127.0.0.1/metaweblog.axd", api.Attribute("apiLink").Value);
+        }
+
+        [Fact]
+        public void WidgetsListTheTagsWithTheirPages()
+        {
+            var controller = TestSite.Controller<WidgetController>("/widget/tagcloud");
+            var tags = UnitOfWork().TagRepository.Get(c => c.Pages).ToList();
+            var pageCount = UnitOfWork().PageRepository.Get().Count();
+
+            var cloud = (List<TagCloudViewModel>)((PartialViewResult)controller.TagCloud()).Model;
+            Assert.Equal(tags.Select(c => c.Pages.Count * 20 / pageCount), cloud.Select(c => c.Weight));
+            Assert.Contains("bloging", cloud.Select(c => c.Slug));
+
+            var list = (List<Tag>)((PartialViewResult)controller.TagList()).Model;
+            Assert.Contains(PostSlug, list.First(c => c.TagSlug == "next-step").Pages.Select(c => c.Slug));
+            Assert.Equal(new[] { "next-step" }, ((List<Tag>)((PartialViewResult)controller.TagList("next-step")).Model).Select(c => c.TagSlug));
+            Assert.Equal(tags.Count, ((List<Tag>)((PartialViewResult)controller.TagListByDate()).Model).Count);
+        }
+
+        private class CustomErrorsOn : HttpContextWrapper
+        {
+            public CustomErrorsOn(HttpContext context) : base(context)
+            {
+            }
+
+            public override bool IsCustomErrorEnabled
+            {
+                get { return true; }
+            }
+        }
+
+        [Fact]
+        public void ActionThatThrowsShowsTheErrorViewAndIsLogged()
+        {
+            var controller = TestSite.Controller<BlogController>("/category/no-such-tag");
+            var exception = Assert.ThrowsAny<Exception>(() => controller.TagPosts("no-such-tag"));
+            var context = new ExceptionContext(new ControllerContext(new CustomErrorsOn(HttpContext.Current), controller.RouteData, controller), exception);
+            var log = new StringWriter();
+            var standardError = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                new EC.Filters.HandleErrorAttribute().OnException(context);
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
+
+            var result = (ViewResult)context.Result;
+            Assert.Equal("Error", result.ViewName);
+            Assert.Equal("TagPosts", ((HandleErrorInfo)result.Model).ActionName);
+            Assert.Contains("no-such-tag): " + exception.GetType().FullName, log.ToString());
+        }
+    }
+}
