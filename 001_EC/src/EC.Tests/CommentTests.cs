@@ -26,9 +26,7 @@ namespace EC.Tests
         public CommentTests()
         {
             TestSite.Install();
-            // Razor views compile only inside a web host, so the mail body comes from MailView. The
-            // view engines' first use reads web.config when a request is current: none may be.
-            HttpContext.Current = null;
+            // Razor views compile only inside a web host, so the mail body comes from MailView.
             if (!ViewEngines.Engines.OfType<MailView>().Any())
                 ViewEngines.Engines.Insert(0, new MailView());
         }

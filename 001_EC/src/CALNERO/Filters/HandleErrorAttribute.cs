@@ -11,6 +11,10 @@ namespace EC.Filters {
     [Export]
     public class HandleErrorAttribute : System.Web.Mvc.HandleErrorAttribute {
         public override void OnException(ExceptionContext context) {
+            // MVC's filter lets non-500 HTTP errors through by wrapping the exception, which Mono
+            // answers with 500 whatever the inner code; so a 403 or 404 is passed on here.
+            if (context.Exception is HttpException && ((HttpException)context.Exception).GetHttpCode() != 500)
+                return;
             base.OnException(context);
             
             // Only errors the base filter turned into an error view are logged here.
