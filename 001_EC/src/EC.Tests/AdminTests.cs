@@ -57,10 +57,10 @@ namespace EC.Tests
             var tags = Data().TagRepository.Get().ToList();
             var bloging = tags.Single(c => c.TagName == "bloging").TagId;
             var nextStep = tags.Single(c => c.TagName == "next step").TagId;
-            var page = new Page { Title = "Admin post", Slug = "admin-test-post", ContentHtml = "<p>hello</p>", LayoutId = 1, IsPublish = true, ShowPostList = true, Published = DateTime.Now.AddMinutes(-1) };
+            var page = new Page { Title = "Admin post", Slug = "test-post", ContentHtml = "<p>hello</p>", LayoutId = 1, IsPublish = true, ShowPostList = true, Published = DateTime.Now.AddMinutes(-1) };
             using (var controller = Admin<PageController>())
                 controller.Insert(page, new[] { new PageTag { TagId = bloging } });
-            var row = Rows(Admin<PageController>().List()).Single(c => c["Slug"].Equals("admin-test-post"));
+            var row = Rows(Admin<PageController>().List()).Single(c => c["Slug"].Equals("test-post"));
             Assert.Equal(bloging, Convert.ToInt64(Items(row["Tags"]).Single()["TagId"]));
 
             page.Title = "Edited post";
@@ -216,6 +216,7 @@ namespace EC.Tests
             var names = Data().TagRepository.Get().Select(c => c.TagName).ToList().OrderByDescending(c => c, StringComparer.Ordinal).ToList();
             using (var controller = Admin<TagController>("/Admin/Tag/List?page=2&size=1&orderBy=TagName-desc&X-Requested-With=XMLHttpRequest"))
             {
+                HttpContext.Current.Response.Output = new StringWriter();
                 Assert.True(controller.ActionInvoker.InvokeAction(controller.ControllerContext, "List"));
                 var answer = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(HttpContext.Current.Response.Output.ToString());
                 Assert.Equal(names.Count, answer["total"]);
