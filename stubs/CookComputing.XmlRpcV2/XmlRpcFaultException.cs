@@ -5,20 +5,17 @@ using System;
 namespace CookComputing.XmlRpc
 {
     /// <summary>
-    /// Thrown by a service method, it becomes a &lt;fault&gt; response with this code and string.
+    /// Thrown by a service method, it becomes a &lt;fault&gt; response with this code and the
+    /// exception's message as the fault string.
     /// </summary>
-    [Serializable]
     public class XmlRpcFaultException : Exception
     {
         public XmlRpcFaultException(int faultCode, string faultString)
             : base(faultString)
         {
             FaultCode = faultCode;
-            FaultString = faultString;
         }
 
         public int FaultCode { get; }
-
-        public string FaultString { get; }
     }
 }

@@ -1,12 +1,13 @@
 // Stand-in for XML-RPC.NET (CookComputing.XmlRpc): the server base class. A derived class marks its
-// public methods (or those of an interface it implements) with XmlRpcMethod; this class reads the
-// POSTed methodCall, calls the method and writes the methodResponse or a fault.
+// public methods with XmlRpcMethod; this class reads the POSTed methodCall, calls the method and
+// writes the methodResponse or a fault.
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace CookComputing.XmlRpc
@@ -16,56 +17,19 @@ namespace CookComputing.XmlRpc
     /// </summary>
     public class XmlRpcService : IHttpHandler
     {
-        /// <summary>The request is not well-formed XML.</summary>
-        public const int ParseErrorCode = -32700;
+        /// <summary>The fault code of any failure but an <see cref="XmlRpcFaultException"/>.</summary>
+        public const int ErrorCode = -32500;
 
-        /// <summary>The XML is not an XML-RPC methodCall.</summary>
-        public const int InvalidRequestCode = -32600;
-
-        /// <summary>No method of the service has the requested name.</summary>
-        public const int MethodNotFoundCode = -32601;
-
-        /// <summary>Wrong number or types of parameters.</summary>
-        public const int InvalidParamsCode = -32602;
-
-        /// <summary>The method's result cannot be written as XML-RPC.</summary>
-        public const int InternalErrorCode = -32603;
-
-        /// <summary>Any other exception thrown by the method.</summary>
-        public const int ApplicationErrorCode = -32500;
-
-        private static readonly ConcurrentDictionary<Type, Dictionary<string, MethodInfo>> MethodCache =
-            new ConcurrentDictionary<Type, Dictionary<string, MethodInfo>>();
-
-        /// <summary>
-        /// A new handler serves each request.
-        /// </summary>
-        public virtual bool IsReusable
+        public bool IsReusable
         {
             get { return false; }
         }
 
-        /// <summary>
-        /// Answers a POSTed methodCall; other verbs get 405.
-        /// </summary>
         public void ProcessRequest(HttpContext context)
         {
-            if (!string.Equals(context.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
-            {
-                context.Response.StatusCode = 405;
-                context.Response.AppendHeader("Allow", "POST");
-                context.Response.ContentType = "text/plain";
-                context.Response.Write("This is an XML-RPC service: POST a methodCall to it.");
-                return;
-            }
-
-            using (Stream response = Invoke(context.Request.InputStream))
-            {
-                // Faults are answered with 200 as well, as the XML-RPC specification asks.
-                context.Response.ContentType = "text/xml";
-                context.Response.Charset = "utf-8";
-                response.CopyTo(context.Response.OutputStream);
-            }
+            // Faults are answered with 200 as well, as the XML-RPC specification asks.
+            context.Response.ContentType = "text/xml";
+            Invoke(context.Request.InputStream).CopyTo(context.Response.OutputStream);
         }
 
         /// <summary>
@@ -74,122 +38,39 @@ namespace CookComputing.XmlRpc
         /// </summary>
         public Stream Invoke(Stream requestStream)
         {
-            var output = new MemoryStream();
+            XElement response;
             try
             {
-                string methodName;
-                List<XElement> paramValues;
-                XmlRpcSerializer.ReadMethodCall(requestStream, out methodName, out paramValues);
-
-                MethodInfo method = FindMethod(methodName);
-                object[] args = ReadArguments(method, paramValues);
-                object result = Call(method, args);
-
-                XmlRpcSerializer.WriteResponse(output, result);
+                // Whitespace is kept: it can be the content of a string value.
+                XElement call = XDocument.Load(requestStream, LoadOptions.PreserveWhitespace).Root;
+                string name = call.Element("methodName").Value;
+                MethodInfo method = GetType().GetMethods().FirstOrDefault(c => c.GetCustomAttribute<XmlRpcMethodAttribute>()?.Method == name);
+                if (method == null)
+                {
+                    throw new XmlRpcFaultException(ErrorCode, "Unsupported method: " + name);
+                }
+                XElement[] values = call.Elements("params").Elements("param").Elements("value").ToArray();
+                object[] args = method.GetParameters().Select((c, i) => XmlRpcSerializer.ReadValue(values[i], c.ParameterType)).ToArray();
+                response = new XElement("params", new XElement("param", XmlRpcSerializer.WriteValue(method.Invoke(this, args))));
             }
             catch (Exception ex)
             {
-                int code;
-                string message;
-                DescribeFault(ex, out code, out message);
-                // Drops anything a failed write may have left.
-                output.SetLength(0);
-                XmlRpcSerializer.WriteFault(output, code, message);
+                // The method's own exceptions arrive wrapped in a TargetInvocationException.
+                Exception error = ex is TargetInvocationException ? ex.InnerException : ex;
+                var fault = error as XmlRpcFaultException;
+                response = new XElement("fault", new XElement("value", new XElement("struct",
+                    XmlRpcSerializer.Member("faultCode", fault != null ? fault.FaultCode : ErrorCode),
+                    XmlRpcSerializer.Member("faultString", error.Message))));
+            }
+
+            var output = new MemoryStream();
+            // No byte order mark: some clients do not expect one.
+            using (XmlWriter writer = XmlWriter.Create(output, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+            {
+                new XDocument(new XElement("methodResponse", response)).Save(writer);
             }
             output.Position = 0;
             return output;
-        }
-
-        /// <summary>
-        /// The method's own exceptions arrive wrapped in TargetInvocationException; DescribeFault
-        /// unwraps them.
-        /// </summary>
-        private object Call(MethodInfo method, object[] args)
-        {
-            return method.Invoke(this, args);
-        }
-
-        private static void DescribeFault(Exception ex, out int code, out string message)
-        {
-            while (ex is TargetInvocationException && ex.InnerException != null)
-            {
-                ex = ex.InnerException;
-            }
-
-            var fault = ex as XmlRpcFaultException;
-            if (fault != null)
-            {
-                code = fault.FaultCode;
-                message = fault.FaultString ?? string.Empty;
-                return;
-            }
-
-            code = ApplicationErrorCode;
-            message = string.IsNullOrEmpty(ex.Message) ? ex.GetType().Name : ex.Message;
-        }
-
-        private static object[] ReadArguments(MethodInfo method, List<XElement> paramValues)
-        {
-            ParameterInfo[] parameters = method.GetParameters();
-            if (parameters.Length != paramValues.Count)
-            {
-                throw new XmlRpcFaultException(InvalidParamsCode, string.Format(
-                    "{0} takes {1} parameter(s) but the call has {2}.",
-                    method.Name, parameters.Length, paramValues.Count));
-            }
-
-            var args = new object[parameters.Length];
-            for (int i = 0; i < parameters.Length; i++)
-            {
-                string where = string.Format("parameter {0} ({1})", i + 1, parameters[i].Name);
-                args[i] = XmlRpcSerializer.ReadValue(paramValues[i], parameters[i].ParameterType, where, 0);
-            }
-            return args;
-        }
-
-        private MethodInfo FindMethod(string methodName)
-        {
-            Dictionary<string, MethodInfo> methods = MethodCache.GetOrAdd(GetType(), CollectMethods);
-            MethodInfo method;
-            if (!methods.TryGetValue(methodName, out method))
-            {
-                throw new XmlRpcFaultException(MethodNotFoundCode, string.Format("Unsupported method: {0}", methodName));
-            }
-            return method;
-        }
-
-        /// <summary>
-        /// Methods of the class itself come first; a name taken there is not replaced by an
-        /// interface's method.
-        /// </summary>
-        private static Dictionary<string, MethodInfo> CollectMethods(Type type)
-        {
-            var methods = new Dictionary<string, MethodInfo>(StringComparer.Ordinal);
-
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance))
-            {
-                var attribute = method.GetCustomAttribute<XmlRpcMethodAttribute>(true);
-                if (attribute != null && !methods.ContainsKey(attribute.Method))
-                {
-                    methods.Add(attribute.Method, method);
-                }
-            }
-
-            foreach (Type contract in type.GetInterfaces())
-            {
-                foreach (MethodInfo method in contract.GetMethods())
-                {
-                    var attribute = method.GetCustomAttribute<XmlRpcMethodAttribute>(true);
-                    if (attribute != null && !methods.ContainsKey(attribute.Method))
-                    {
-                        // Invoking the interface's method reaches the class's implementation, explicit
-                        // or not.
-                        methods.Add(attribute.Method, method);
-                    }
-                }
-            }
-
-            return methods;
         }
     }
 }

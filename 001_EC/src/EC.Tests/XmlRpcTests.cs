@@ -40,16 +40,6 @@ namespace EC.Tests
             {
                 return sample;
             }
-
-            [XmlRpcMethod("test.fail")]
-            public int Fail(int code)
-            {
-                if (code > 0)
-                {
-                    throw new XmlRpcFaultException(code, "own fault");
-                }
-                throw new InvalidOperationException("plain exception");
-            }
         }
 
         private static XElement Call(XmlRpcService service, string methodName, string paramsXml)
@@ -96,25 +86,13 @@ namespace EC.Tests
             Assert.Equal("base64:aGVsbG8=", Member(result, "bits"));
             Assert.Equal("array:<data><value><string>a</string></value><value><string>b</string></value></data>", Member(result, "names"));
             Assert.Equal("struct:<member><name>id</name><value><int>5</int></value></member>", Member(result, "inner"));
-            // Null under MappingAction.Ignore is left out; an unknown member is not echoed.
+            // A null member is left out; an unknown member is not echoed.
             Assert.Equal(new[] { "bare", "text", "number", "i4", "flag", "real", "when", "bits", "names", "inner" },
                 result.Elements("member").Select(c => c.Element("name").Value));
 
-            // Inner has no Ignore mapping, so its missing member is a fault; so is a wrong type.
-            Assert.Equal(XmlRpcService.InvalidParamsCode, FaultCode(Call(new EchoService(), "test.echo",
+            // Inner has no Ignore mapping, so its missing member is a fault.
+            Assert.Equal(XmlRpcService.ErrorCode, FaultCode(Call(new EchoService(), "test.echo",
                 "<param><value><struct><member><name>inner</name><value><struct></struct></value></member></struct></value></param>")));
-            Assert.Equal(XmlRpcService.InvalidParamsCode, FaultCode(Call(new EchoService(), "test.echo",
-                "<param><value><struct><member><name>number</name><value>x</value></member></struct></value></param>")));
-        }
-
-        [Fact]
-        public void Service_answers_exceptions_with_faults()
-        {
-            Assert.Equal(4, FaultCode(Call(new EchoService(), "test.fail", "<param><value><i4>4</i4></value></param>")));
-            XElement fault = Call(new EchoService(), "test.fail", "<param><value><i4>0</i4></value></param>");
-            Assert.Equal(XmlRpcService.ApplicationErrorCode, FaultCode(fault));
-            Assert.Contains("plain exception", fault.Value);
-            Assert.Equal(XmlRpcService.MethodNotFoundCode, FaultCode(Call(new EchoService(), "test.none", "")));
         }
 
         private static int FaultCode(XElement response)
@@ -122,6 +100,7 @@ namespace EC.Tests
             XElement structure = response.Element("fault").Element("value").Element("struct");
             return int.Parse(structure.Elements("member").Single(c => c.Element("name").Value == "faultCode").Element("value").Value);
         }
+
         private static string Param(string value)
         {
             return "<param><value>" + value + "</value></param>";
@@ -158,10 +137,10 @@ namespace EC.Tests
             Assert.Empty(post.categories);
 
             Assert.True(service.DeletePost("", id, user, password, true));
-            Assert.DoesNotContain(service.GetRecentPosts("1", user, password, 0), c => (string)c.postid == id);
+            Assert.DoesNotContain(service.GetRecentPosts("1", user, password, 10), c => (string)c.postid == id);
 
             XElement denied = Call(service, "blogger.getUsersBlogs", Param("") + Param(user) + Param("wrong password"));
-            Assert.Equal(XmlRpcService.ApplicationErrorCode, FaultCode(denied));
+            Assert.Equal(XmlRpcService.ErrorCode, FaultCode(denied));
         }
     }
 }

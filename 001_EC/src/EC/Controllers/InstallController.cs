@@ -84,12 +84,14 @@ namespace EC.Controllers
 
                 web.ConnectionStrings.ConnectionStrings.Remove("ECModelContext");
                 web.ConnectionStrings.ConnectionStrings.Add(connectionStringSetting);
-                web.Save(ConfigurationSaveMode.Modified);
                 var json = new System.Web.Script.Serialization.JavaScriptSerializer();
 
                 string path = Path.Combine(AppDomain.CurrentDomain.GetData("DataDirectory").ToString(), "install.txt");
                 var installStr = json.Serialize(viewModel);
                 System.IO.File.WriteAllText(path, installStr);
+                // Saving Web.config may restart the application at once on Mono, so install.txt is
+                // written before; when Mono holds the restart back, the application is recycled here.
+                web.Save(ConfigurationSaveMode.Modified);
                 HttpRuntime.UnloadAppDomain();
                 return Json(ModelLocalization.InstalationFirstStepOk, JsonRequestBehavior.AllowGet);
             }
