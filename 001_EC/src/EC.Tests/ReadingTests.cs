@@ -200,23 +200,53 @@ namespace EC.Tests
             Assert.Equal("http://127.0.0.1/Blog/Search?searchKey={searchTerms}", openSearch.Root.Element(ns + "Url").Attribute("template").Value);
         }
 
-        [Fact]
-        public void FeedIsRssOfThePublishedPosts()
+        /// <summary>Runs an action the way MVC does, its parameters bound from the request.</summary>
+        private class Invoker : ControllerActionInvoker
         {
+            public object Run(ControllerContext context)
+            {
+                var action = FindAction(context, new ReflectedControllerDescriptor(context.Controller.GetType()), (string)context.RouteData.Values["action"]);
+                return action.Execute(context, GetParameterValues(context, action));
+            }
+        }
+
+        /// <summary>The page that the site shows at an absolute address of the test site.</summary>
+        private static Page PageAt(string address)
+        {
+            Assert.StartsWith("http://127.0.0.1/", address);
+            var controller = TestSite.Controller<BlogController>(address.Substring("http://127.0.0.1".Length));
+            return (Page)((ViewResult)new Invoker().Run(controller.ControllerContext)).Model;
+        }
+
+        [Fact]
+        public void FeedIsRssOfThePublishedPostsLinkedToTheirAddresses()
+        {
+            var unitOfWork = UnitOfWork();
+            for (var i = 1; i <= 11; i++)
+            {
+                var published = new DateTime(2001, 1, i);
+                unitOfWork.PageRepository.Create(new Page { Title = "Old post " + i, Slug = "old-post-" + i.ToString("00"), ContentHtml = "<p>old</p>", LayoutId = 1, IsPublish = true, ShowPostList = true, Published = published, Created = published, LastModified = published });
+            }
+            unitOfWork.Save();
+
             var result = TestSite.Controller<RssController>("/feed").Feed();
 
             Assert.Equal("application/rss+xml", result.ContentType);
             var rss = XDocument.Parse(result.Content).Root;
             Assert.Equal("2.0", rss.Attribute("version").Value);
-            var titles = rss.Descendants("item").Select(c => c.Element("title").Value).ToList();
-            Assert.Contains("Wellcome ecBlog", titles);
-            Assert.DoesNotContain("Custom Page", titles);
-            Assert.InRange(titles.Count, 1, 10);
+            var items = rss.Descendants("item").ToList();
+            Assert.Equal(10, items.Count);
+            Assert.DoesNotContain("Custom Page", items.Select(c => c.Element("title").Value));
+            Assert.All(items, c => Assert.Equal(c.Element("title").Value, PageAt(c.Element("link").Value).Title));
         }
 
         [Fact]
-        public void SitemapListsTheHomePageAndEveryPublishedPage()
+        public void SitemapListsTheHomePageAndEveryPublishedPageAtItsAddress()
         {
+            var unitOfWork = UnitOfWork();
+            unitOfWork.PageRepository.Create(new Page { Title = "Draft", Slug = "sitemap-draft", ContentHtml = "<p>draft</p>", LayoutId = 1, Published = DateTime.Now.AddDays(-1), Created = DateTime.Now, LastModified = DateTime.Now });
+            unitOfWork.PageRepository.Create(new Page { Title = "Later", Slug = "sitemap-later", ContentHtml = "<p>later</p>", LayoutId = 1, IsPublish = true, Published = DateTime.Now.AddDays(1), Created = DateTime.Now, LastModified = DateTime.Now });
+            unitOfWork.Save();
             var controller = TestSite.Controller<RssController>("/sitemap.xml");
             Assert.Equal("SiteMap", controller.RouteData.Values["action"]);
 
@@ -225,7 +255,10 @@ namespace EC.Tests
             XNamespace ns = "http://www.sitemaps.org/schemas/sitemap/0.9";
             var locations = XDocument.Parse(sitemap).Root.Elements(ns + "url").Select(c => c.Element(ns + "loc").Value).ToList();
             Assert.Equal("http://127.0.0.1", locations[0]);
-            Assert.Equal(1 + UnitOfWork().PageRepository.Get().Count(c => c.IsPublish && c.Published < DateTime.Now), locations.Count);
+            var slugs = locations.Skip(1).Select(c => PageAt(c).Slug).ToList();
+            Assert.Subset(new HashSet<string>(slugs), new HashSet<string> { PostSlug, "/custom-page", "/archive", "/date-archive", "/contact" });
+            Assert.DoesNotContain("sitemap-draft", slugs);
+            Assert.DoesNotContain("sitemap-later", slugs);
         }
 
         [Fact]
@@ -238,11 +271,6 @@ namespace EC.Tests
             Assert.Equal("http://127.0.0.1/post/2011/3/Intro", controller.Url.GetSlugUrl(published, "Intro"));
             Assert.Equal("http://127.0.0.1/post/2011/3/intro#comments", controller.Url.GetSlugUrl(published, "intro", "comments"));
             Assert.Equal("http://127.0.0.1/post/2011/intro", controller.Url.GetSlugUrl(published, "2011/intro"));
-
-            var page = new Page { Slug = "Intro", Published = published, LastModified = published };
-            var sitemap = Answer("sitemap.xml", c => new SitemapActionResult("http://site", new List<Page> { page }, "{SiteUrl}/post/{Year}/{Month}/{Day}/{slug}", ".html")
-                .ExecuteResult(new ControllerContext(new HttpContextWrapper(c), controller.RouteData, controller)));
-            Assert.Contains("<loc>http://site/post/2011/3/5/Intro.html</loc><lastmod>2011-03-05</lastmod>", sitemap);
         }
 
         [Fact]

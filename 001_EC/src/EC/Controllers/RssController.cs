@@ -4,6 +4,7 @@ using System.Linq;
 using System.ServiceModel.Syndication;
 using System.Web.Mvc;
 using EC.Data;
+using EC.Extensions;
 using EC.Models;
 using System.ComponentModel.Composition;
 
@@ -29,8 +30,6 @@ namespace EC.Controllers
 
         public SyndicationFeed CreateFeed()
         {
-            // This holds the URL suffix that is appended to every post link.
-            var siteSlug = unitOfWork.SiteSettingRepository[SiteSettingKey.UrlSuffix];
             //Initilize Feed:
             var feed = new SyndicationFeed(unitOfWork.SiteSettingRepository[SiteSettingKey.SiteTitle],
                                               unitOfWork.SiteSettingRepository[SiteSettingKey.SiteSlogan],
@@ -66,12 +65,8 @@ namespace EC.Controllers
 
             foreach (Page p in rssPages)
             {
-                // Feed links always use year/month/day/slug and ignore SlugUrlFormat. Published
-                // 2012-03-05 with slug "hello" and suffix ".html" gives SiteUrl +
-                // "/post/2012/3/5/hello.html".
-                item = new SyndicationItem(p.Title, null,new Uri(
-                    
-                    string.Concat(unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl],"/post/",p.Published.Year,"/",p.Published.Month,"/", p.Published.Day, "/", p.Slug, siteSlug)))
+                // Feed links are the post's own address, as the site's pages give it.
+                item = new SyndicationItem(p.Title, null,new Uri(Url.GetSlugUrl(p.Published, p.Slug)))
                 {
                     // The full HTML goes into the summary. PublishDate uses Created rather than
                     // Published.
@@ -82,8 +77,7 @@ namespace EC.Controllers
                 item.Links.Add(new SyndicationLink
                                    {
                                        Title = p.Title,
-                                       Uri = new Uri(string.Concat(unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl],
-                                            "/post/",p.Published.Year,"/",p.Published.Month,"/", p.Published.Day, "/", p.Slug, siteSlug)),
+                                       Uri = new Uri(Url.GetSlugUrl(p.Published, p.Slug)),
                                        Length = p.ContentHtml.Length,
                                        MediaType = "html",
                                    });
@@ -96,14 +90,12 @@ namespace EC.Controllers
 
         public ActionResult SiteMap()
         {
-            var siteUrl = (unitOfWork.SiteSettingRepository[SiteSettingKey.SlugUrlFormat]);
-            var urlSuffix = (unitOfWork.SiteSettingRepository[SiteSettingKey.UrlSuffix]);
 
             // All matching pages are loaded into memory. ShowPostList is not checked here.
             List<Page> centeralPagesList = unitOfWork.PageRepository.Get()
                 .Where(c => c.IsPublish && c.Published < DateTime.Now)
                 .OrderByDescending(c => c.Published).ToList();
-            return new SitemapActionResult(unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl], centeralPagesList,siteUrl,urlSuffix);
+            return new SitemapActionResult(unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl], centeralPagesList);
         }
     }
 }

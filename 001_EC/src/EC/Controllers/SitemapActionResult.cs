@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Web.Mvc;
 using System.Xml;
+using EC.Extensions;
 using EC.Models;
 
 namespace EC.Controllers
@@ -14,18 +14,11 @@ namespace EC.Controllers
     {
         private readonly string siteUrl;
         private readonly List<Page> pages;
-        private readonly string urlSlugFormat;
-        private readonly string urlSuffix;
 
-        /// <summary>
-        /// urlSlugFormat uses the {siteurl}, {year}, {month}, {day} and {slug} tokens.
-        /// </summary>
-        public SitemapActionResult(string siteUrl, List<Page> pages, string urlSlugFormat, string urlSuffix)
+        public SitemapActionResult(string siteUrl, List<Page> pages)
         {
             this.siteUrl = siteUrl;
             this.pages = pages;
-            this.urlSlugFormat = urlSlugFormat;
-            this.urlSuffix = urlSuffix;
         }
 
         public override void ExecuteResult(ControllerContext context)
@@ -44,15 +37,9 @@ namespace EC.Controllers
 
                 foreach (Page page in pages)
                 {
-                    // The whole format is lower-cased before the tokens are replaced, so the
-                    // tokens match in any case. Month and day are not zero-padded:
-                    // "{siteurl}/{year}/{month}/{slug}" with a 2011-03-05 page "intro" gives
-                    // "site/2011/3/intro" plus the suffix.
-                    string pageUrl = urlSlugFormat.ToLower().Replace("{siteurl}", siteUrl)
-                        .Replace("{year}", page.Published.Year.ToString(CultureInfo.InvariantCulture))
-                        .Replace("{month}", page.Published.Month.ToString(CultureInfo.InvariantCulture))
-                        .Replace("{day}", page.Published.Day.ToString(CultureInfo.InvariantCulture))
-                        .Replace("{slug}", page.Slug) + urlSuffix;
+                    // Each entry is the address the site's own pages give the post or page.
+                    string pageUrl = page.Slug.StartsWith("/") ? UrlHelpersExtensions.GetStaticPageUrl(null, page.Slug)
+                        : UrlHelpersExtensions.GetSlugUrl(null, page.Published, page.Slug);
                     writer.WriteStartElement("url");
                     writer.WriteElementString("loc", pageUrl);
                     writer.WriteElementString("lastmod", page.LastModified.ToString("yyyy-MM-dd"));
