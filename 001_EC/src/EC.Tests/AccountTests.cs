@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Reflection;
@@ -106,10 +107,13 @@ namespace EC.Tests
         {
             TestSite.Install();
             var signedOut = Authorize(null);
-            Assert.Null(signedOut.Result);
-            Assert.Equal("/Account/LogOn?ReturnUrl=/Admin/Tag", HttpContext.Current.Response.RedirectLocation);
-            Assert.IsType<HttpUnauthorizedResult>(Authorize("carl").Result);
-            Assert.Null(Authorize(TestSite.AdminName).Result);
+            Assert.False(signedOut.ActionRan);
+            Assert.IsType<RedirectResult>(signedOut.Result);
+            Assert.Equal("/Account/LogOn?ReturnUrl=/Admin/Tag/List", HttpContext.Current.Response.RedirectLocation);
+            var refused = Authorize("carl");
+            Assert.False(refused.ActionRan);
+            Assert.IsType<HttpUnauthorizedResult>(refused.Result);
+            Assert.True(Authorize(TestSite.AdminName).ActionRan);
         }
 
         /// <summary>Posts the OpenID form to Authenticate and follows its redirect back to Authenticate.</summary>
@@ -130,16 +134,35 @@ namespace EC.Tests
             form[name] = value;
         }
 
-        /// <summary>Runs the Admin area's guard, as TagController declares it, for a request by user (null: signed out).</summary>
-        private static AuthorizationContext Authorize(string user)
+        /// <summary>Runs an action's filters as MVC does, noting whether the action itself ran.</summary>
+        private class Invoker : ControllerActionInvoker
         {
-            var controller = TestSite.Controller<TagController>("/Admin/Tag", user);
+            public bool ActionRan { get; private set; }
+
+            public ActionResult Result { get; private set; }
+
+            protected override ActionResult InvokeActionMethod(ControllerContext controllerContext, ActionDescriptor actionDescriptor, IDictionary<string, object> parameters)
+            {
+                ActionRan = true;
+                return new EmptyResult();
+            }
+
+            protected override void InvokeActionResult(ControllerContext controllerContext, ActionResult actionResult)
+            {
+                Result = actionResult;
+                base.InvokeActionResult(controllerContext, actionResult);
+            }
+        }
+
+        /// <summary>Requests the Admin area's tag list by user (null: signed out) through the area's guard.</summary>
+        private static Invoker Authorize(string user)
+        {
+            var controller = TestSite.Controller<TagController>("/Admin/Tag/List", user);
             if (user == null)
                 HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
-            var guard = (EC.Filters.AuthorizeAttribute)typeof(TagController).GetCustomAttributes(typeof(EC.Filters.AuthorizeAttribute), true).Single();
-            var context = new AuthorizationContext(controller.ControllerContext, new ReflectedControllerDescriptor(typeof(TagController)).FindAction(controller.ControllerContext, "Index"));
-            guard.OnAuthorization(context);
-            return context;
+            var invoker = new Invoker();
+            Assert.True(invoker.InvokeAction(controller.ControllerContext, "List"));
+            return invoker;
         }
     }
 }

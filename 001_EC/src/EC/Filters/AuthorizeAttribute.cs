@@ -26,7 +26,7 @@ namespace EC.Filters
                     {
                         var controllerPath = filterContext.HttpContext.Request.Url.AbsolutePath;
                         var redirectOnSuccess = @"~/Account/LogOn?ReturnUrl=" + controllerPath;
-                        filterContext.HttpContext.Response.Redirect(redirectOnSuccess, true);
+                        filterContext.Result = new RedirectResult(redirectOnSuccess);
                     }
                 }
                 else
