@@ -1,7 +1,8 @@
 // Stand-in for the reCAPTCHA MVC library (its challenge comes from a remote Google service that
 // cannot be reached here). The helper shows a small sum as the challenge; the validator checks
 // the posted answer against the challenge issued to this visitor and sets the action parameter
-// "captchaValid". Each challenge can be answered once.
+// "captchaValid". A challenge can be answered by everyone who was served it (a cached page
+// serves it to many) until it expires.
 using System;
 using System.Web;
 using System.Web.Caching;
@@ -38,7 +39,7 @@ namespace Recaptcha
         {
             if (string.IsNullOrEmpty(challenge))
                 return false;
-            var answer = HttpRuntime.Cache.Remove(CacheKey(challenge)) as string;
+            var answer = HttpRuntime.Cache.Get(CacheKey(challenge)) as string;
             return answer != null && answer == (response ?? string.Empty).Trim();
         }
 

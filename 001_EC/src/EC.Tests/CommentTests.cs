@@ -51,14 +51,9 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void WrongOrReusedAnswerStoresNothingAndGivesTheInvalidMessage()
+        public void WrongAnswerStoresNothingAndGivesTheInvalidMessage()
         {
-            var challenge = Challenge();
-            Assert.False(Validate(challenge.Key, (challenge.Value + 1).ToString()));
-            // Each challenge is answered once: the right answer to a used challenge is refused too.
-            Assert.False(Validate(challenge.Key, challenge.Value.ToString()));
-
-            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "refused"), false);
+            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "refused"), Answer(false));
 
             Assert.Equal(ModelLocalization.NewComment_Invalid, ((NewCommentViewModel)result.Model).Message);
             using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
