@@ -163,7 +163,8 @@ namespace System.Data.SqlServerCe
             connection.Open();
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = SqlCeSchema.InformationSchemaViews;
+                // SQL Server Compact enforces foreign keys; SQLite does only when asked, per connection.
+                command.CommandText = "PRAGMA foreign_keys = ON;" + SqlCeSchema.InformationSchemaViews;
                 command.ExecuteNonQuery();
             }
             return connection;

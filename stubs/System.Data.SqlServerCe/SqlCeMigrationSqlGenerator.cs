@@ -32,7 +32,7 @@ namespace System.Data.SqlServerCe
                     statements.Add(new MigrationStatement
                     {
                         Sql = sql,
-                        SuppressTransaction = operation is SqlOperation && ((SqlOperation)operation).SuppressTransaction
+                        SuppressTransaction = operation is SqlOperation && ((SqlOperation)operation).SuppressTransaction || SqlCeSchema.IsRebuild(sql)
                     });
             }
             return statements;

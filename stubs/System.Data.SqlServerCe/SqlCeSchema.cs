@@ -150,9 +150,13 @@ CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_TABLE_CONSTRAINTS AS
                     throw new NotSupportedException("Unknown table rebuild: " + kind);
             }
 
+            // The rows are copied with foreign keys off, so that dropping the old table neither cascades nor fails on
+            // the rows that reference it (the pragma holds outside a transaction: the generator suppresses EF's).
             var temp = table + "__rebuild";
             var sql = new List<string>
             {
+                "PRAGMA foreign_keys = OFF",
+                "SAVEPOINT rebuild",
                 "CREATE TABLE " + Quote(temp) + " (" + TableBody(columns, keyColumns, foreignKeys) + ")",
                 "INSERT INTO " + Quote(temp) + " (" + string.Join(", ", copied.Select(Quote)) + ") SELECT " +
                     string.Join(", ", copied.Select(Quote)) + " FROM " + Quote(table),
@@ -160,6 +164,8 @@ CREATE TEMP VIEW IF NOT EXISTS INFORMATION_SCHEMA_TABLE_CONSTRAINTS AS
                 "ALTER TABLE " + Quote(temp) + " RENAME TO " + Quote(table)
             };
             sql.AddRange(indexes);
+            sql.Add("RELEASE rebuild");
+            sql.Add("PRAGMA foreign_keys = ON");
             foreach (var text in sql)
                 using (var command = new SqliteCommand(text, connection))
                     command.ExecuteNonQuery();

@@ -137,6 +137,28 @@ namespace EC.Tests
         }
 
         [Fact]
+        public void LayoutThatAPageUsesIsNotDeleted()
+        {
+            var layout = NewLayout();
+            using (var controller = Admin<LayoutController>())
+                controller.Insert(layout);
+            var unitOfWork = Data();
+            var page = new Page { Title = "Laid out", Slug = "laid-out", ContentHtml = "<p>laid out</p>", LayoutId = layout.LayoutId, Published = DateTime.Now, Created = DateTime.Now, LastModified = DateTime.Now };
+            unitOfWork.PageRepository.Create(page);
+            unitOfWork.Save();
+
+            using (var controller = Admin<LayoutController>())
+            {
+                controller.Delete((int)layout.LayoutId);
+                Assert.Equal(500, controller.Response.StatusCode);
+                Assert.StartsWith(string.Format(EC.Properties.ModelLocalization.SaveUnitOfWorkError, layout.LayoutId, ""), controller.Response.Headers["message"]);
+            }
+            Array.ForEach(Files(layout), File.Delete);
+            Assert.NotNull(Data().LayoutRepository.GetById(layout.LayoutId));
+            Assert.Equal(layout.LayoutId, Data().PageRepository.GetById(page.PageId).LayoutId);
+        }
+
+        [Fact]
         public void Tags_are_inserted_edited_and_deleted_with_history()
         {
             var tag = new Tag { TagName = "admin tag", TagSlug = "admin-tag" };
