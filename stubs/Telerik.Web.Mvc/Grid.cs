@@ -1,6 +1,7 @@
 // Stand-in for Telerik's grid binding (TelerikMvcExtensions is not served here): the grid's state
 // (page, page size, sort order) is bound from the request, ToGridModel pages and sorts a query,
-// and GridAction answers an XMLHttpRequest with the grid model as JSON ("data" and "total").
+// and GridAction answers an XMLHttpRequest with the grid model as JSON ("data" and "total", and the
+// ModelState's error messages in "errors").
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +95,7 @@ namespace Telerik.Web.Mvc
             {
                 filterContext.Result = new JsonResult
                     {
-                        Data = new { data = model.Data, total = model.Total },
+                        Data = new { data = model.Data, total = model.Total, errors = view.ViewData.ModelState.Values.SelectMany(c => c.Errors).Select(c => c.ErrorMessage) },
                         JsonRequestBehavior = JsonRequestBehavior.AllowGet
                     };
             }
@@ -106,7 +107,10 @@ namespace Telerik.Web.Mvc.Extensions
 {
     public static class QueryableExtensions
     {
-        /// <summary>Sorts by the descriptors (by the first property when paging unsorted rows), then takes the page.</summary>
+        /// <summary>
+        /// Sorts by the descriptors (members may be paths, e.g. "PortalRole.Value"; the first property when
+        /// paging unsorted rows), then takes the page.
+        /// </summary>
         public static GridModel ToGridModel<T>(this IQueryable<T> queryable, int page, int pageSize, IList<SortDescriptor> sortDescriptors, IEnumerable<IFilterDescriptor> filterDescriptors, IEnumerable<GroupDescriptor> groupDescriptors)
         {
             var total = queryable.Count();
@@ -116,7 +120,7 @@ namespace Telerik.Web.Mvc.Extensions
             for (var i = 0; i < sorts.Count; i++)
             {
                 var parameter = Expression.Parameter(typeof(T), "c");
-                var property = Expression.Property(parameter, sorts[i].Member);
+                var property = sorts[i].Member.Split('.').Aggregate((Expression)parameter, Expression.Property);
                 var method = (i == 0 ? "OrderBy" : "ThenBy") + (sorts[i].SortDirection == ListSortDirection.Descending ? "Descending" : string.Empty);
                 queryable = queryable.Provider.CreateQuery<T>(Expression.Call(typeof(Queryable), method, new[] { typeof(T), property.Type },
                     queryable.Expression, Expression.Quote(Expression.Lambda(property, parameter))));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
@@ -200,7 +201,10 @@ namespace EC.Tests
             var user = new User { Username = "writer", FullName = "A Writer", Email = "writer@example.com", PortalRole = PortalRole.User };
             using (var controller = Admin<UserController>())
                 controller.Insert(user);
-            Assert.Contains(Rows(Admin<UserController>().List()), c => c["Username"].Equals("writer"));
+            var byRole = new GridCommand();
+            byRole.SortDescriptors.Add(new SortDescriptor { Member = "PortalRole.Value", SortDirection = ListSortDirection.Descending });
+            var rows = Rows(Admin<UserController>().List(byRole));
+            Assert.Equal(new[] { "writer", TestSite.AdminName }, rows.Select(c => c["Username"]).Where(c => c.Equals("writer") || c.Equals(TestSite.AdminName)));
             user.FullName = "Edited Writer";
             using (var controller = Admin<UserController>())
                 controller.Edit(user);
