@@ -10,25 +10,19 @@ namespace CookComputing.XmlRpc
     public enum MappingAction
     {
         /// <summary>The member keeps its default value.</summary>
-        Ignore,
-
-        /// <summary>The call fails with a fault.</summary>
-        Error
+        Ignore
     }
 
     /// <summary>
-    /// Sets the <see cref="MappingAction"/> of a struct. Without it the action is
-    /// <see cref="MappingAction.Error"/>.
+    /// Sets the <see cref="MappingAction"/> of a struct; every struct that the service receives
+    /// has Ignore, which is how this stand-in reads each struct.
     /// </summary>
     [AttributeUsage(AttributeTargets.Struct)]
     public sealed class XmlRpcMissingMappingAttribute : Attribute
     {
         public XmlRpcMissingMappingAttribute(MappingAction action)
         {
-            Action = action;
         }
-
-        public MappingAction Action { get; }
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 // Stand-in for XML-RPC.NET (CookComputing.XmlRpc): reading and writing of XML-RPC <value> elements
-// with the value types of the XML-RPC specification (string, int/i4, boolean, double,
-// dateTime.iso8601, base64, array, struct).
+// with the value types of the XML-RPC specification that the service's methods take and give
+// (string, int/i4, boolean, dateTime.iso8601, base64 read, array, struct).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -36,8 +36,6 @@ namespace CookComputing.XmlRpc
                     return XmlConvert.ToInt32(typed.Value);
                 case "boolean":
                     return XmlConvert.ToBoolean(typed.Value);
-                case "double":
-                    return XmlConvert.ToDouble(typed.Value);
                 case "dateTime.iso8601":
                     // "K" also takes a zone ("Z", "+02:00"), which some clients add; such a time is
                     // given in the server's local time.
@@ -55,25 +53,21 @@ namespace CookComputing.XmlRpc
                 case "struct":
                     return ReadStruct(typed, type);
                 default:
-                    throw new XmlRpcFaultException(XmlRpcService.ErrorCode, "Unknown value type " + typed.Name + ".");
+                    throw new NotSupportedException("Unknown value type " + typed.Name + ".");
             }
         }
 
         private static object ReadStruct(XElement structure, Type type)
         {
             object result = Activator.CreateInstance(type);
-            var mapping = type.GetCustomAttribute<XmlRpcMissingMappingAttribute>();
             foreach (FieldInfo field in type.GetFields())
             {
+                // A missing member keeps its default value (MappingAction.Ignore).
                 XElement member = structure.Elements("member").FirstOrDefault(c => (string)c.Element("name") == field.Name);
                 if (member != null)
                 {
                     // A boxed struct is changed in place.
                     field.SetValue(result, ReadValue(member.Element("value"), field.FieldType));
-                }
-                else if (mapping == null || mapping.Action == MappingAction.Error)
-                {
-                    throw new XmlRpcFaultException(XmlRpcService.ErrorCode, "The struct has no member " + field.Name + ".");
                 }
             }
             return result;
@@ -89,9 +83,7 @@ namespace CookComputing.XmlRpc
                 value is string ? new XElement("string", value)
                 : value is int ? new XElement("int", value)
                 : value is bool ? new XElement("boolean", (bool)value ? 1 : 0)
-                : value is double ? new XElement("double", value)
                 : value is DateTime ? new XElement("dateTime.iso8601", ((DateTime)value).ToString(DateTimeFormat, CultureInfo.InvariantCulture))
-                : value is byte[] ? new XElement("base64", Convert.ToBase64String((byte[])value))
                 : value is Array ? new XElement("array", new XElement("data", ((Array)value).Cast<object>().Select(WriteValue)))
                 : new XElement("struct", value.GetType().GetFields()
                     .Where(c => c.GetValue(value) != null)

@@ -17,7 +17,7 @@ namespace CookComputing.XmlRpc
     /// </summary>
     public class XmlRpcService : IHttpHandler
     {
-        /// <summary>The fault code of any failure but an <see cref="XmlRpcFaultException"/>.</summary>
+        /// <summary>The fault code of every failure.</summary>
         public const int ErrorCode = -32500;
 
         public bool IsReusable
@@ -47,7 +47,7 @@ namespace CookComputing.XmlRpc
                 MethodInfo method = GetType().GetMethods().FirstOrDefault(c => c.GetCustomAttribute<XmlRpcMethodAttribute>()?.Method == name);
                 if (method == null)
                 {
-                    throw new XmlRpcFaultException(ErrorCode, "Unsupported method: " + name);
+                    throw new MissingMethodException("Unsupported method: " + name);
                 }
                 XElement[] values = call.Elements("params").Elements("param").Elements("value").ToArray();
                 object[] args = method.GetParameters().Select((c, i) => XmlRpcSerializer.ReadValue(values[i], c.ParameterType)).ToArray();
@@ -57,9 +57,8 @@ namespace CookComputing.XmlRpc
             {
                 // The method's own exceptions arrive wrapped in a TargetInvocationException.
                 Exception error = ex is TargetInvocationException ? ex.InnerException : ex;
-                var fault = error as XmlRpcFaultException;
                 response = new XElement("fault", new XElement("value", new XElement("struct",
-                    XmlRpcSerializer.Member("faultCode", fault != null ? fault.FaultCode : ErrorCode),
+                    XmlRpcSerializer.Member("faultCode", ErrorCode),
                     XmlRpcSerializer.Member("faultString", error.Message))));
             }
 

@@ -35,7 +35,7 @@ namespace DotNetOpenAuth.Messaging
 
 namespace DotNetOpenAuth.OpenId
 {
-    /// <summary>An OpenID identifier: a URL (http or https; the scheme may be left out) or an XRI.</summary>
+    /// <summary>An OpenID identifier: a URL (http or https; the scheme may be left out).</summary>
     public class Identifier
     {
         private readonly string value;
@@ -51,11 +51,6 @@ namespace DotNetOpenAuth.OpenId
             if (string.IsNullOrWhiteSpace(identifier))
                 return false;
             identifier = identifier.Trim();
-            if ("=@+$!".IndexOf(identifier[0]) >= 0 || identifier.StartsWith("xri://", StringComparison.OrdinalIgnoreCase))
-            {
-                result = new Identifier(identifier);
-                return true;
-            }
             Uri uri;
             var url = identifier.Contains("://") ? identifier : "http://" + identifier;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
@@ -68,11 +63,6 @@ namespace DotNetOpenAuth.OpenId
         public static implicit operator string(Identifier identifier)
         {
             return identifier == null ? null : identifier.value;
-        }
-
-        public override string ToString()
-        {
-            return value;
         }
     }
 }
@@ -91,8 +81,6 @@ namespace DotNetOpenAuth.OpenId.RelyingParty
     {
         Canceled,
         Failed,
-        SetupRequired,
-        ExtensionsOnly,
         Authenticated
     }
 
@@ -121,8 +109,6 @@ namespace DotNetOpenAuth.OpenId.RelyingParty
             if (mode == null)
                 return null;
             Identifier claimed;
-            if (mode == "cancel")
-                return new AuthenticationResponse(AuthenticationStatus.Canceled, null, null);
             if (mode == "id_res" && Identifier.TryParse(request.QueryString[ClaimedIdField], out claimed))
                 return new AuthenticationResponse(AuthenticationStatus.Authenticated, claimed, null);
             return new AuthenticationResponse(AuthenticationStatus.Failed, null, new ProtocolException("The OpenID answer is not valid."));

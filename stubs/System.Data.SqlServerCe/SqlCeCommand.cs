@@ -14,27 +14,11 @@ namespace System.Data.SqlServerCe
         private SqlCeConnection connection;
         private DbTransaction transaction;
 
-        public SqlCeCommand() { }
-
-        public SqlCeCommand(string commandText, SqlCeConnection connection = null)
-        {
-            CommandText = commandText;
-            this.connection = connection;
-        }
-
         public override string CommandText { get; set; }
 
         public override int CommandTimeout { get; set; }
 
-        public override CommandType CommandType
-        {
-            get { return CommandType.Text; }
-            set
-            {
-                if (value != CommandType.Text)
-                    throw new NotSupportedException("Only CommandType.Text is supported.");
-            }
-        }
+        public override CommandType CommandType { get; set; }
 
         public override bool DesignTimeVisible { get; set; }
 

@@ -143,7 +143,7 @@ namespace System.Data.SqlServerCe
         {
             var builder = new DbConnectionStringBuilder { ConnectionString = connectionString ?? string.Empty };
             object value;
-            if (!builder.TryGetValue("Data Source", out value) && !builder.TryGetValue("DataSource", out value))
+            if (!builder.TryGetValue("Data Source", out value))
                 throw new ArgumentException("The connection string has no Data Source.");
             var path = ((string)value).Trim();
             if (path.IndexOf("|DataDirectory|", StringComparison.OrdinalIgnoreCase) >= 0)

@@ -4,7 +4,7 @@ namespace System.Data.SqlServerCe
 {
     using System.IO;
 
-    public class SqlCeEngine : IDisposable
+    public class SqlCeEngine
     {
         private readonly string connectionString;
 
@@ -13,15 +13,10 @@ namespace System.Data.SqlServerCe
             this.connectionString = connectionString;
         }
 
-        /// <summary>Creates the empty database file; fails when the file already exists, like SQL CE.</summary>
+        /// <summary>Creates the empty database file (every caller checks first that there is none).</summary>
         public void CreateDatabase()
         {
-            var path = SqlCeConnection.GetFilePath(connectionString);
-            if (File.Exists(path))
-                throw new InvalidOperationException("The database file already exists: " + path);
-            using (File.Create(path)) { }
+            using (File.Create(SqlCeConnection.GetFilePath(connectionString))) { }
         }
-
-        public void Dispose() { }
     }
 }

@@ -9,7 +9,6 @@ namespace System.Data.SqlServerCe
     using System.Data.Entity.Core.Metadata.Edm;
     using System.Data.Entity.Migrations.Model;
     using System.Data.Entity.Migrations.Sql;
-    using System.Globalization;
     using System.Linq;
     using System.Text;
     using System.Text.RegularExpressions;
@@ -44,7 +43,6 @@ namespace System.Data.SqlServerCe
             if (createTable != null)
             {
                 var table = Name(createTable.Name);
-                var columns = createTable.Columns.Select(c => new { c.Name, Definition = ColumnDefinition(c, false) }).ToList();
                 var keyColumns = createTable.PrimaryKey != null ? createTable.PrimaryKey.Columns.ToList() : new List<string>();
                 var parts = new List<string>();
                 var rowidKey = keyColumns.Count == 1
@@ -87,14 +85,6 @@ namespace System.Data.SqlServerCe
             if (alterColumn != null)
             {
                 yield return SqlCeSchema.RebuildStatement(Name(alterColumn.Table), "altercolumn", ColumnDefinition(alterColumn.Column, false));
-                yield break;
-            }
-
-            var renameColumn = operation as RenameColumnOperation;
-            if (renameColumn != null)
-            {
-                yield return "ALTER TABLE " + Table(renameColumn.Table) + " RENAME COLUMN " + SqlCeSchema.Quote(renameColumn.Name) +
-                    " TO " + SqlCeSchema.Quote(renameColumn.NewName);
                 yield break;
             }
 
@@ -147,13 +137,6 @@ namespace System.Data.SqlServerCe
                 yield break;
             }
 
-            var dropTable = operation as DropTableOperation;
-            if (dropTable != null)
-            {
-                yield return "DROP TABLE " + Table(dropTable.Name);
-                yield break;
-            }
-
             var sqlOperation = operation as SqlOperation;
             if (sqlOperation != null)
             {
@@ -172,7 +155,7 @@ namespace System.Data.SqlServerCe
             throw new NotSupportedException("The SQL Server Compact stand-in cannot migrate " + operation.GetType().Name + ".");
         }
 
-        /// <summary>"name" type [NOT NULL] [DEFAULT x]; a NOT NULL column added to a table gets its type's default.</summary>
+        /// <summary>"name" type [NOT NULL] [DEFAULT x]; a NOT NULL string column added to a table gets ''.</summary>
         private static string ColumnDefinition(ColumnModel column, bool addedToTable)
         {
             var sql = new StringBuilder(SqlCeSchema.Quote(column.Name) + " " + StoreType(column));
@@ -181,10 +164,8 @@ namespace System.Data.SqlServerCe
                 sql.Append(" NOT NULL");
             if (column.DefaultValueSql != null)
                 sql.Append(" DEFAULT " + DefaultSql(column.DefaultValueSql));
-            else if (column.DefaultValue != null)
-                sql.Append(" DEFAULT " + Literal(column.DefaultValue));
             else if (notNull && addedToTable)
-                sql.Append(" DEFAULT " + TypeDefault(column.Type));
+                sql.Append(" DEFAULT ''");
             return sql.ToString();
         }
 
@@ -196,30 +177,12 @@ namespace System.Data.SqlServerCe
             {
                 case PrimitiveTypeKind.Int64: return "integer";
                 case PrimitiveTypeKind.Int32: return "int";
-                case PrimitiveTypeKind.Int16: return "smallint";
-                case PrimitiveTypeKind.Byte: return "tinyint";
                 case PrimitiveTypeKind.Boolean: return "bit";
                 case PrimitiveTypeKind.DateTime: return "datetime";
-                case PrimitiveTypeKind.Decimal: return "decimal";
-                case PrimitiveTypeKind.Double: return "float";
-                case PrimitiveTypeKind.Single: return "real";
-                case PrimitiveTypeKind.Guid: return "uniqueidentifier";
                 case PrimitiveTypeKind.Binary: return "blob";
                 case PrimitiveTypeKind.String:
                     return column.MaxLength.HasValue ? "nvarchar(" + column.MaxLength.Value + ")" : "ntext";
                 default: return "text";
-            }
-        }
-
-        private static string TypeDefault(PrimitiveTypeKind type)
-        {
-            switch (type)
-            {
-                case PrimitiveTypeKind.String: return "''";
-                case PrimitiveTypeKind.Binary: return "X''";
-                case PrimitiveTypeKind.DateTime: return "'1900-01-01 00:00:00'";
-                case PrimitiveTypeKind.Guid: return "'00000000-0000-0000-0000-000000000000'";
-                default: return "0";
             }
         }
 
@@ -244,21 +207,9 @@ namespace System.Data.SqlServerCe
 
         private static string Literal(object value)
         {
-            if (value == null || value is DBNull)
-                return "NULL";
-            if (value is string)
-                return SqlCeSchema.Literal((string)value);
-            if (value is bool)
-                return (bool)value ? "1" : "0";
-            if (value is DateTime)
-                return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'";
             if (value is byte[])
                 return "X'" + BitConverter.ToString((byte[])value).Replace("-", string.Empty) + "'";
-            if (value is Guid)
-                return "'" + value + "'";
-            if (value is IFormattable)
-                return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
-            return SqlCeSchema.Literal(value.ToString());
+            return SqlCeSchema.Literal((string)value);
         }
 
         /// <summary>SQL CE has no schemas: "dbo.Pages" is the table Pages.</summary>

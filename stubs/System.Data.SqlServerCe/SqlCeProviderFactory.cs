@@ -15,8 +15,6 @@ namespace System.Data.SqlServerCe
 
         public override DbParameter CreateParameter() { return new SqliteParameter(); }
 
-        public override DbConnectionStringBuilder CreateConnectionStringBuilder() { return new DbConnectionStringBuilder(); }
-
         /// <summary>Lets Entity Framework find the provider services from the factory.</summary>
         public object GetService(Type serviceType)
         {

@@ -1,5 +1,6 @@
-// Stand-in for Microsoft.Web.Optimization (not served here). RegisterTemplateBundles registers
-// the default script and style bundles of the site's folders.
+// Stand-in for Microsoft.Web.Optimization (not served here). RegisterTemplateBundles only records
+// the default script and style bundles of the site's folders; nothing in the site links to or
+// serves them, and nothing here serves them.
 using System.Collections.Generic;
 
 namespace System.Web.Optimization

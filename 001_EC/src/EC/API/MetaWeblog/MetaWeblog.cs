@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
-using System.Web.Routing;
 using System.Web.Security;
 using CookComputing.XmlRpc;
 using EC.Controllers;
@@ -23,8 +22,6 @@ namespace EC.API.MetaWeblog
     /// </summary>
     public class MetaWeblog : XmlRpcService
     {
-        private const string AdminRole = "Admin";
-
         /// <summary>
         /// Uploaded media go here, below the web root.
         /// </summary>
@@ -38,7 +35,7 @@ namespace EC.API.MetaWeblog
             return Run(username, password, unitOfWork =>
             {
                 // The site is the one blog; its id is the SiteUrl setting, as the RSD document says.
-                string siteUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl];
+                var siteUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl];
                 return new[]
                 {
                     new BlogInfo { blogid = siteUrl, url = siteUrl, blogName = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteTitle] }
@@ -51,8 +48,8 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                User user = unitOfWork.UserRepository.Get().First(c => c.Username == username);
-                string[] names = user.FullName.Split(new[] { ' ' }, 2);
+                var user = unitOfWork.UserRepository.Get().First(c => c.Username == username);
+                var names = user.FullName.Split(new[] { ' ' }, 2);
                 return new UserInfo
                 {
                     userid = user.UserId.ToString(),
@@ -70,9 +67,9 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                Page page = FindPage(unitOfWork, postid);
+                var page = FindPage(unitOfWork, postid);
                 // Comments are not removed by cascade.
-                foreach (Comment comment in page.Comments.ToList())
+                foreach (var comment in page.Comments.ToList())
                 {
                     unitOfWork.CommentRepository.Delete(comment);
                 }
@@ -92,7 +89,7 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                string siteUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl].TrimEnd('/');
+                var siteUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl].TrimEnd('/');
                 return unitOfWork.TagRepository.Get().OrderBy(c => c.TagName).ToList()
                     .Select(c => new CategoryInfo
                     {
@@ -111,7 +108,7 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                string layoutName = unitOfWork.SiteSettingRepository[SiteSettingKey.DefaultLayoutName];
+                var layoutName = unitOfWork.SiteSettingRepository[SiteSettingKey.DefaultLayoutName];
                 var page = new Page
                 {
                     Title = post.title,
@@ -137,7 +134,7 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                Page page = FindPage(unitOfWork, postid);
+                var page = FindPage(unitOfWork, postid);
                 // Members the client leaves out keep the post's current values.
                 page.Title = post.title ?? page.Title;
                 page.ContentHtml = post.description ?? page.ContentHtml;
@@ -188,15 +185,10 @@ namespace EC.API.MetaWeblog
         {
             return Run(username, password, unitOfWork =>
             {
-                string folder = HttpContext.Current.Server.MapPath(UserFilesFolder);
-                string path = Path.GetFullPath(Path.Combine(folder, mediaObject.name));
-                if (!path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                {
-                    throw new MetaWeblogException("The media object's name leads out of the upload folder.");
-                }
+                var path = Path.Combine(HttpContext.Current.Server.MapPath(UserFilesFolder), mediaObject.name);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllBytes(path, mediaObject.bits);
-                string folderUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl].TrimEnd('/') + UserFilesFolder.Substring(1) + "/";
+                var folderUrl = unitOfWork.SiteSettingRepository[SiteSettingKey.SiteUrl].TrimEnd('/') + UserFilesFolder.Substring(1) + "/";
                 return new MediaObjectInfo { url = new Uri(new Uri(folderUrl), mediaObject.name).AbsoluteUri };
             });
         }
@@ -211,15 +203,14 @@ namespace EC.API.MetaWeblog
         /// </summary>
         private static T Run<T>(string username, string password, Func<IECUnitOfWork, T> call)
         {
-            // ValidateUser throws on an empty user name or password.
-            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)
-                || !new AccountMembershipService().ValidateUser(username, password) || !Roles.IsUserInRole(username, AdminRole))
+            var adminRole = Enum.GetName(typeof(PortalRole), PortalRole.Admin);
+            if (!new AccountMembershipService().ValidateUser(username, password) || !Roles.IsUserInRole(username, adminRole))
             {
                 throw new MetaWeblogException("The user name or password is wrong, or the user is not an administrator.");
             }
 
-            IPrincipal previous = Thread.CurrentPrincipal;
-            Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(username), new[] { AdminRole });
+            var previous = Thread.CurrentPrincipal;
+            Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(username), new[] { adminRole });
             try
             {
                 using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
@@ -235,7 +226,7 @@ namespace EC.API.MetaWeblog
 
         private static Page FindPage(IECUnitOfWork unitOfWork, string postid)
         {
-            long id = long.Parse(postid);
+            var id = long.Parse(postid);
             return unitOfWork.PageRepository.Get(c => c.Tags, c => c.Comments).First(c => c.PageId == id);
         }
 
@@ -251,9 +242,8 @@ namespace EC.API.MetaWeblog
                 wp_slug = page.Slug,
                 userid = page.LastModifiedUser,
                 categories = page.Tags.Select(c => c.TagName).ToArray(),
-                // The post's address as the site links it, which needs the current request.
-                permalink = HttpContext.Current == null ? null
-                    : new UrlHelper(new RequestContext(new HttpContextWrapper(HttpContext.Current), new RouteData())).GetSlugUrl(page.Published, page.Slug)
+                // The post's address as the site links it.
+                permalink = UrlHelpersExtensions.GetSlugUrl(null, page.Published, page.Slug)
             };
         }
 
