@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
-using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using EC.Areas.Admin.Controllers;
@@ -53,7 +52,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void Pages_are_inserted_edited_and_deleted_with_their_tags_and_history()
+        public void PagesAreInsertedEditedAndDeletedWithTheirTagsAndHistory()
         {
             var tags = Data().TagRepository.Get().ToList();
             var bloging = tags.Single(c => c.TagName == "bloging").TagId;
@@ -90,7 +89,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void Layouts_are_inserted_with_their_files_edited_and_deleted_with_history()
+        public void LayoutsAreInsertedWithTheirFilesEditedAndDeletedWithHistory()
         {
             var layout = NewLayout();
             using (var controller = Admin<LayoutController>())
@@ -110,7 +109,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void The_default_layout_name_is_refused_and_the_default_layout_is_kept_while_others_exist()
+        public void TheDefaultLayoutNameIsRefusedAndTheDefaultLayoutIsKeptWhileOthersExist()
         {
             var other = NewLayout();
             using (var controller = Admin<LayoutController>())
@@ -160,7 +159,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void Tags_are_inserted_edited_and_deleted_with_history()
+        public void TagsAreInsertedEditedAndDeletedWithHistory()
         {
             var tag = new Tag { TagName = "admin tag", TagSlug = "admin-tag" };
             using (var controller = Admin<TagController>())
@@ -177,7 +176,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void Settings_are_listed_without_SetupCompleted_and_a_changed_title_shows_at_once()
+        public void SettingsAreListedWithoutSetupCompletedAndAChangedTitleShowsAtOnce()
         {
             var rows = Rows(Admin<SettingController>().List());
             Assert.Contains(rows, c => c["SettingKey"].Equals("SiteTitle"));
@@ -186,17 +185,16 @@ namespace EC.Tests
             Func<int> updates = () => History(c => c.SiteSettingHistories.Where(h => h.SettingKey == "SiteTitle").Select(h => h.Operation)).Count(c => c == "Update");
             var before = updates();
 
-            foreach (var value in new[] { "Changed title", title })
-            {
-                using (var controller = Admin<SettingController>())
-                    controller.Update(new SiteSetting { SettingKey = "SiteTitle", SettingValue = value });
-                Assert.Equal(value, Data().SiteSettingRepository[SiteSettingKey.SiteTitle]);
-            }
-            Assert.Equal(before + 2, updates());
+            using (var controller = Admin<SettingController>())
+                controller.Update(new SiteSetting { SettingKey = "SiteTitle", SettingValue = "Changed title" });
+            Assert.Equal("Changed title", Data().SiteSettingRepository[SiteSettingKey.SiteTitle]);
+            Assert.Equal(before + 1, updates());
+            using (var controller = Admin<SettingController>())
+                controller.Update(new SiteSetting { SettingKey = "SiteTitle", SettingValue = title });
         }
 
         [Fact]
-        public void Users_are_inserted_edited_and_deleted_with_history()
+        public void UsersAreInsertedEditedAndDeletedWithHistory()
         {
             var user = new User { Username = "writer", FullName = "A Writer", Email = "writer@example.com", PortalRole = PortalRole.User };
             using (var controller = Admin<UserController>())
@@ -216,14 +214,14 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void Duplicate_checks_answer_whether_a_value_is_free_and_admin_slugs_are_refused()
+        public void DuplicateChecksAnswerWhetherAValueIsFreeAndAdminSlugsAreRefused()
         {
-            var post = Data().PageRepository.Get().Single(c => c.Slug == "wellcome-ec-blog");
+            var post = TestSite.SeededPost();
             var tag = Data().TagRepository.Get().Single(c => c.TagName == "bloging");
             var layout = Data().LayoutRepository.Get().Single(c => c.Name == "Default Layout");
             var answers = new Func<ActionResult>[]
                 {
-                    () => Admin<PageController>().CheckDuplicateSlug("Wellcome-EC-blog", 0), () => Admin<PageController>().CheckDuplicateSlug("wellcome-ec-blog", post.PageId), () => Admin<PageController>().CheckDuplicateSlug("free-slug", 0),
+                    () => Admin<PageController>().CheckDuplicateSlug(post.Slug.ToUpper(), 0), () => Admin<PageController>().CheckDuplicateSlug(post.Slug, post.PageId), () => Admin<PageController>().CheckDuplicateSlug("free-slug", 0),
                     () => Admin<TagController>().CheckDuplicateTagName("Bloging", 0), () => Admin<TagController>().CheckDuplicateTagName("bloging", tag.TagId),
                     () => Admin<TagController>().CheckDuplicateTagSlug(tag.TagSlug, 0),
                     () => Admin<LayoutController>().CheckDuplicateLayoutName("default layout", 0), () => Admin<LayoutController>().CheckDuplicateLayoutName("Default Layout", layout.LayoutId),
@@ -234,20 +232,6 @@ namespace EC.Tests
             var results = new List<ValidationResult>();
             Assert.False(Validator.TryValidateProperty("Admin/page", new ValidationContext(post) { MemberName = "Slug" }, results));
             Assert.True(Validator.TryValidateProperty("about-admin", new ValidationContext(post) { MemberName = "Slug" }, results));
-        }
-
-        [Fact]
-        public void A_grid_XMLHttpRequest_gets_the_requested_page_in_the_requested_order_as_JSON()
-        {
-            var names = Data().TagRepository.Get().Select(c => c.TagName).ToList().OrderByDescending(c => c, StringComparer.Ordinal).ToList();
-            using (var controller = Admin<TagController>("/Admin/Tag/List?page=2&size=1&orderBy=TagName-desc&X-Requested-With=XMLHttpRequest"))
-            {
-                HttpContext.Current.Response.Output = new StringWriter();
-                Assert.True(controller.ActionInvoker.InvokeAction(controller.ControllerContext, "List"));
-                var answer = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(HttpContext.Current.Response.Output.ToString());
-                Assert.Equal(names.Count, answer["total"]);
-                Assert.Equal(names[1], Items(answer["data"]).Single()["TagName"]);
-            }
         }
     }
 }

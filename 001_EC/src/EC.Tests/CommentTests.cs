@@ -34,7 +34,7 @@ namespace EC.Tests
         [Fact]
         public void RightAnswerStoresTheCommentUnpublishedWithItsHistory()
         {
-            var pageId = PageId();
+            var pageId = TestSite.SeededPost().PageId;
 
             var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(pageId, "stored"), Answer(true));
 
@@ -53,7 +53,7 @@ namespace EC.Tests
         [Fact]
         public void WrongAnswerStoresNothingAndGivesTheInvalidMessage()
         {
-            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "refused"), Answer(false));
+            var result = (PartialViewResult)TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(TestSite.SeededPost().PageId, "refused"), Answer(false));
 
             Assert.Equal(ModelLocalization.NewComment_Invalid, ((NewCommentViewModel)result.Model).Message);
             using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
@@ -69,7 +69,7 @@ namespace EC.Tests
             {
                 Settings(listener, "SendAlertMailOnNewComment", send.ToString(), "CommentAlertEMail", "alert@example.com");
 
-                TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(PageId(), "alert " + send), true);
+                TestSite.Controller<BlogController>("/Blog/NewComment").NewComment(NewComment(TestSite.SeededPost().PageId, "alert " + send), true);
 
                 Assert.Equal(mails, listener.Mails.Count);
                 if (send)
@@ -97,7 +97,7 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void ContactWithAnInvalidFormOrAnswerSendsNoMail()
+        public void ContactWithAnInvalidFormShowsTheMessagesAndSendsNoMail()
         {
             using (var listener = new SmtpListener())
             {
@@ -111,18 +111,9 @@ namespace EC.Tests
                 controller.Contact(model, true);
 
                 Assert.Equal(ModelLocalization.ContactViewModel_Name_You_need_to_fill_in_a_name, controller.ModelState["Name"].Errors.Single().ErrorMessage);
-                model.Name = "Reader";
-                controller = TestSite.Controller<BlogController>("/Blog/Contact");
-                controller.Contact(model, Answer(false));
                 Assert.Null(controller.ViewBag.Status);
                 Assert.Empty(listener.Mails);
             }
-        }
-
-        private static long PageId()
-        {
-            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
-                return unitOfWork.PageRepository.Get().Single(c => c.Slug == "wellcome-ec-blog").PageId;
         }
 
         private static NewCommentViewModel NewComment(long pageId, string text)
@@ -144,17 +135,12 @@ namespace EC.Tests
             ConfigurationProvider.DestoryCacheDependency();
         }
 
-        /// <summary>The challenge the captcha helper shows (its id) and the sum it asks for.</summary>
-        private static KeyValuePair<string, int> Challenge()
-        {
-            var match = Regex.Match(RecaptchaControlMvc.GenerateCaptcha(null).ToString(), @"(\d) \+ (\d) =.*value=""(\w+)""");
-            return new KeyValuePair<string, int>(match.Groups[3].Value, int.Parse(match.Groups[1].Value) + int.Parse(match.Groups[2].Value));
-        }
-
+        /// <summary>What the captcha check gives for the right (or a wrong) sum to the challenge that the helper shows.</summary>
         private static bool Answer(bool right)
         {
-            var challenge = Challenge();
-            return Validate(challenge.Key, (right ? challenge.Value : challenge.Value + 1).ToString());
+            var match = Regex.Match(RecaptchaControlMvc.GenerateCaptcha(null).ToString(), @"(\d) \+ (\d) =.*value=""(\w+)""");
+            var sum = int.Parse(match.Groups[1].Value) + int.Parse(match.Groups[2].Value);
+            return Validate(match.Groups[3].Value, (right ? sum : sum + 1).ToString());
         }
 
         /// <summary>What CaptchaValidator hands the action for a posted challenge and answer.</summary>

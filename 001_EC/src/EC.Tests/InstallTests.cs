@@ -30,7 +30,7 @@ namespace EC.Tests
             {
                 Assert.Equal("Test blog", unitOfWork.SiteSettingRepository.Get().First(c => c.SettingKey == "SiteTitle").SettingValue);
                 Assert.Equal("True", unitOfWork.SiteSettingRepository.Get().First(c => c.SettingKey == "SetupCompleted").SettingValue);
-                var slugs = new[] { "wellcome-ec-blog", "/custom-page", "/archive", "/date-archive", "/contact" };
+                var slugs = new[] { TestSite.SeededPost().Slug, "/custom-page", "/archive", "/date-archive", "/contact" };
                 Assert.Equal(5, unitOfWork.PageRepository.Get().Count(c => slugs.Contains(c.Slug)));
                 Assert.Equal(5, unitOfWork.CreateHistoryRepository<PageHistory>().Get().Count(c => slugs.Contains(c.Slug) && c.Operation.Value == "Create"));
                 Assert.True(unitOfWork.LayoutRepository.Get().Any(c => c.Name == "Default Layout"));

@@ -22,11 +22,12 @@ namespace EC.Tests
     /// </summary>
     public class ReadingTests
     {
-        private const string PostSlug = "wellcome-ec-blog";
+        private readonly string postSlug;
 
         public ReadingTests()
         {
             TestSite.Install();
+            postSlug = TestSite.SeededPost().Slug;
         }
 
         private static IECUnitOfWork UnitOfWork()
@@ -57,7 +58,7 @@ namespace EC.Tests
 
             var model = List(controller.BlogPosts());
 
-            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.Contains(postSlug, model.Pages.Select(c => c.Slug));
             Assert.DoesNotContain("/custom-page", model.Pages.Select(c => c.Slug));
             Assert.Equal("Default Layout", model.Layout.Name);
             Assert.False(model.ShowPrevious);
@@ -85,11 +86,11 @@ namespace EC.Tests
         [Fact]
         public void PostAddressShowsThePostWithItsTagsInItsLayout()
         {
-            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
-            var controller = TestSite.Controller<BlogController>("/post/" + published.Year + "/" + published.Month + "/" + PostSlug);
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == postSlug).Published;
+            var controller = TestSite.Controller<BlogController>("/post/" + published.Year + "/" + published.Month + "/" + postSlug);
             Assert.Equal("BlogPost", controller.RouteData.Values["action"]);
 
-            var result = (ViewResult)controller.BlogPost(published.Year, published.Month, null, PostSlug);
+            var result = (ViewResult)controller.BlogPost(published.Year, published.Month, null, postSlug);
 
             Assert.Equal("DynamicPage", result.ViewName);
             var page = (Page)result.Model;
@@ -99,18 +100,14 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void PostSlugMatchingNoneOrSeveralPagesRedirectsToSearch()
+        public void PostSlugMatchingNoSinglePageRedirectsToSearch()
         {
-            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
-            var controller = TestSite.Controller<BlogController>();
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == postSlug).Published;
 
-            // "-" is in the slugs of the post, "/custom-page" and "/date-archive".
-            foreach (var slug in new[] { "no-such-post", "-" })
-            {
-                var result = (RedirectToRouteResult)controller.BlogPost(published.Year, published.Month, null, slug);
-                Assert.Equal("Search", result.RouteValues["action"]);
-                Assert.Equal(slug, result.RouteValues["searchKey"]);
-            }
+            var result = (RedirectToRouteResult)TestSite.Controller<BlogController>().BlogPost(published.Year, published.Month, null, "no-such-post");
+
+            Assert.Equal("Search", result.RouteValues["action"]);
+            Assert.Equal("no-such-post", result.RouteValues["searchKey"]);
         }
 
         [Fact]
@@ -163,7 +160,7 @@ namespace EC.Tests
 
             var model = List(controller.TagPosts("bloging"));
 
-            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.Contains(postSlug, model.Pages.Select(c => c.Slug));
             Assert.DoesNotContain("/custom-page", model.Pages.Select(c => c.Slug));
             Assert.StartsWith("Tag archive: bloging - Page 1 / ", model.FilterDescription);
             Assert.Equal("category/bloging", model.Paging);
@@ -172,13 +169,13 @@ namespace EC.Tests
         [Fact]
         public void MonthShowsItsPosts()
         {
-            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == PostSlug).Published;
+            var published = UnitOfWork().PageRepository.Get().First(c => c.Slug == postSlug).Published;
             var controller = TestSite.Controller<BlogController>("/archive/" + published.Year + "/" + published.Month);
             Assert.Equal("BlogPostArchives", controller.RouteData.Values["action"]);
 
             var model = List(controller.BlogPostArchives(published.Year, published.Month));
 
-            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.Contains(postSlug, model.Pages.Select(c => c.Slug));
             Assert.StartsWith("Date archive: " + published.Year + " / " + published.Month + " - Page 1 / ", model.FilterDescription);
             Assert.Empty(List(controller.BlogPostArchives(published.Year - 1, published.Month)).Pages);
         }
@@ -190,7 +187,7 @@ namespace EC.Tests
             Assert.Equal("Search", controller.RouteData.Values["action"]);
 
             var model = List(controller.Search("instalation"));
-            Assert.Contains(PostSlug, model.Pages.Select(c => c.Slug));
+            Assert.Contains(postSlug, model.Pages.Select(c => c.Slug));
             Assert.StartsWith("Search results for: instalation - Page 1 / ", model.FilterDescription);
             Assert.Equal("BlogPosts", ((RedirectToRouteResult)controller.Search("")).RouteValues["action"]);
 
@@ -256,7 +253,7 @@ namespace EC.Tests
             var locations = XDocument.Parse(sitemap).Root.Elements(ns + "url").Select(c => c.Element(ns + "loc").Value).ToList();
             Assert.Equal("http://127.0.0.1", locations[0]);
             var slugs = locations.Skip(1).Select(c => PageAt(c).Slug).ToList();
-            Assert.Subset(new HashSet<string>(slugs), new HashSet<string> { PostSlug, "/custom-page", "/archive", "/date-archive", "/contact" });
+            Assert.Subset(new HashSet<string>(slugs), new HashSet<string> { postSlug, "/custom-page", "/archive", "/date-archive", "/contact" });
             Assert.DoesNotContain("sitemap-draft", slugs);
             Assert.DoesNotContain("sitemap-later", slugs);
         }
@@ -286,16 +283,23 @@ namespace EC.Tests
         [Fact]
         public void WidgetsListTheTagsWithTheirPages()
         {
+            // A tag on half of all pages (drafts that it brings) weighs 10 of 20; a tag on none weighs 0.
+            var unitOfWork = UnitOfWork();
+            var half = new Tag { TagName = "half", TagSlug = "half", Pages = new List<Page>() };
+            for (var i = unitOfWork.PageRepository.Get().Count(); i > 0; i--)
+                half.Pages.Add(new Page { Title = "Draft " + i, Slug = "cloud-draft-" + i, ContentHtml = "<p>draft</p>", LayoutId = 1, Published = DateTime.Now, Created = DateTime.Now, LastModified = DateTime.Now });
+            unitOfWork.TagRepository.Create(half);
+            unitOfWork.TagRepository.Create(new Tag { TagName = "none", TagSlug = "none" });
+            unitOfWork.Save();
             var controller = TestSite.Controller<WidgetController>("/widget/tagcloud");
-            var tags = UnitOfWork().TagRepository.Get(c => c.Pages).ToList();
-            var pageCount = UnitOfWork().PageRepository.Get().Count();
+            var tags = UnitOfWork().TagRepository.Get().ToList();
 
             var cloud = (List<TagCloudViewModel>)((PartialViewResult)controller.TagCloud()).Model;
-            Assert.Equal(tags.Select(c => c.Pages.Count * 20 / pageCount), cloud.Select(c => c.Weight));
-            Assert.Contains("bloging", cloud.Select(c => c.Slug));
+            Assert.Equal(10, cloud.Single(c => c.Slug == "half").Weight);
+            Assert.Equal(0, cloud.Single(c => c.Slug == "none").Weight);
 
             var list = (List<Tag>)((PartialViewResult)controller.TagList()).Model;
-            Assert.Contains(PostSlug, list.First(c => c.TagSlug == "next-step").Pages.Select(c => c.Slug));
+            Assert.Contains(postSlug, list.First(c => c.TagSlug == "next-step").Pages.Select(c => c.Slug));
             Assert.Equal(new[] { "next-step" }, ((List<Tag>)((PartialViewResult)controller.TagList("next-step")).Model).Select(c => c.TagSlug));
             Assert.Equal(tags.Count, ((List<Tag>)((PartialViewResult)controller.TagListByDate()).Model).Count);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text;
@@ -10,6 +11,8 @@ using System.Web.Routing;
 using System.Web.Script.Serialization;
 using System.Web.Security;
 using EC.Controllers;
+using EC.Data;
+using EC.Models;
 using EC.ViewModels;
 using Xunit;
 
@@ -117,6 +120,12 @@ namespace EC.Tests
             typeof(Controller).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(controller, new object[] { new RequestContext(wrapper, routeData) });
             return controller;
+        }
+
+        /// <summary>The post that the install seeds: the first page of the post list.</summary>
+        public static Page SeededPost()
+        {
+            return DependencyResolver.Current.GetService<IECUnitOfWork>().PageRepository.Get().Where(c => c.ShowPostList).OrderBy(c => c.PageId).First();
         }
 
         private static void CreateMembershipTables()
