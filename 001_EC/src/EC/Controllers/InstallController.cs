@@ -90,9 +90,10 @@ namespace EC.Controllers
                 var installStr = json.Serialize(viewModel);
                 System.IO.File.WriteAllText(path, installStr);
                 // Saving Web.config may restart the application at once on Mono, so install.txt is
-                // written before; when Mono holds the restart back, the application is recycled here.
+                // written before; when Mono holds the restart back, the application is recycled
+                // here, once this answer has been sent.
                 web.Save(ConfigurationSaveMode.Modified);
-                HttpRuntime.UnloadAppDomain();
+                System.Threading.Tasks.Task.Delay(1000).ContinueWith(c => HttpRuntime.UnloadAppDomain());
                 return Json(ModelLocalization.InstalationFirstStepOk, JsonRequestBehavior.AllowGet);
             }
             catch (Exception ex)
