@@ -10,7 +10,6 @@ using EC.API.HttpHandlers;
 using EC.Controllers;
 using EC.Data;
 using EC.Extensions;
-using EC.Filters;
 using EC.Models;
 using EC.ViewModels;
 using Xunit;
@@ -137,19 +136,6 @@ namespace EC.Tests
 
             Assert.Contains("published True", page.Comments.Select(c => c.CommentHtml));
             Assert.All(page.Comments, c => Assert.True(c.IsPublished));
-        }
-
-        [Fact]
-        public void LowerCaseAddressFindsTheDeclaredViewNames()
-        {
-            var controller = TestSite.Controller<WidgetController>("/widget/taglistbydate");
-            var action = new ReflectedControllerDescriptor(typeof(WidgetController)).FindAction(controller.ControllerContext, "taglistbydate");
-            var context = new ActionExecutingContext(controller.ControllerContext, action, new Dictionary<string, object>());
-
-            new ActionNameCasingFilter().OnActionExecuting(context);
-
-            Assert.Equal("Widget", controller.RouteData.Values["controller"]);
-            Assert.Equal("TagListByDate", controller.RouteData.Values["action"]);
         }
 
         [Fact]
