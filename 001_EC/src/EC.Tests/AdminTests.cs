@@ -70,9 +70,15 @@ namespace EC.Tests
             Assert.Equal("Edited post", stored.Title);
             Assert.Equal(new[] { "next step" }, stored.Tags.Select(c => c.TagName));
 
+            var data = Data();
+            var comment = new Comment { PageId = page.PageId, UserName = "reader", Email = "reader@example.com", CommentHtml = "on the admin post" };
+            data.CommentRepository.Create(comment);
+            data.Save();
             using (var controller = Admin<PageController>())
                 controller.Delete(page.PageId);
             Assert.False(Data().PageRepository.Get().Any(c => c.PageId == page.PageId));
+            Assert.False(Data().CommentRepository.Get().Any(c => c.PageId == page.PageId));
+            Assert.Equal(new[] { "Create", "Delete" }, History(c => c.CommentHistories.Where(h => h.CommentId == comment.CommentId).OrderBy(h => h.CommentHistoryId).Select(h => h.Operation)));
             Assert.Equal(new[] { "Create", "Update", "Delete" }, History(c => c.PageHistories.Where(h => h.PageId == page.PageId).OrderBy(h => h.PageHistoryId).Select(h => h.Operation)));
         }
 

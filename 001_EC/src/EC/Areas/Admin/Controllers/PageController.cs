@@ -138,7 +138,7 @@ namespace EC.Areas.Admin.Controllers
         }
 
         /// <summary>
-        /// Deletes the specified page and its tag links.
+        /// Deletes the specified page with its comments and tag links.
         /// </summary>
         /// <param name="pageId">The page identifier.</param>
         /// <param name="command">The command.</param>
@@ -151,7 +151,11 @@ namespace EC.Areas.Admin.Controllers
             {
                 try
                 {
-                    var page = unitOfWork.PageRepository.Get(c => c.Tags).First(c => c.PageId == pageId);
+                    var page = unitOfWork.PageRepository.Get(c => c.Tags, c => c.Comments).First(c => c.PageId == pageId);
+                    foreach (var comment in page.Comments.ToList())
+                    {
+                        unitOfWork.CommentRepository.Delete(comment);
+                    }
                     page.Tags.Clear();
                     unitOfWork.PageRepository.Delete(page);
                     unitOfWork.Save();
