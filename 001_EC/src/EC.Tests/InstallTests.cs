@@ -2,10 +2,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web.Mvc;
+using System.Web.Script.Serialization;
 using System.Web.Security;
 using EC.Controllers;
 using EC.Data;
 using EC.Models;
+using EC.Models.Validations;
 using Xunit;
 
 namespace EC.Tests
@@ -42,13 +44,53 @@ namespace EC.Tests
         }
 
         [Fact]
-        public void CheckConnectionTellsASqlCeFileFromAMissingServer()
+        public void CheckConnectionTellsASqlCeFileFromAMissingServerUntilSetupHasCompleted()
         {
+            TestSite.Install();
             var controller = TestSite.Controller<InstallController>();
+            Assert.Equal("Fail", ((JsonResult)controller.CheckConnection("SqlCe", @"Data Source = |DataDirectory|\check.sdf")).Data);
+            Assert.Equal("Fail", ((JsonResult)controller.SaveConfigAndRecyleApplication(TestSite.InstallModel())).Data);
+            Assert.False(File.Exists(Path.Combine(TestSite.Root, "App_Data", "install.txt")));
 
-            Assert.Equal("OK", ((JsonResult)controller.CheckConnection("SqlCe", @"Data Source = |DataDirectory|\check.sdf")).Data);
-            Assert.False(File.Exists(Path.Combine(TestSite.Root, "App_Data", "check.sdf")));
-            Assert.Equal("Fail", ((JsonResult)controller.CheckConnection("SqlServer", "Data Source=127.0.0.1,1;Connect Timeout=1")).Data);
+            SetupCompleted(false);
+            try
+            {
+                Assert.Equal("OK", ((JsonResult)controller.CheckConnection("SqlCe", @"Data Source = |DataDirectory|\check.sdf")).Data);
+                Assert.False(File.Exists(Path.Combine(TestSite.Root, "App_Data", "check.sdf")));
+                Assert.Equal("Fail", ((JsonResult)controller.CheckConnection("SqlServer", "Data Source=127.0.0.1,1;Connect Timeout=1")).Data);
+            }
+            finally
+            {
+                SetupCompleted(true);
+            }
+        }
+
+        private static void SetupCompleted(bool value)
+        {
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+            {
+                unitOfWork.SiteSettingRepository.Get().First(c => c.SettingKey == "SetupCompleted").SettingValue = value.ToString();
+                unitOfWork.Save();
+            }
+        }
+
+        [Fact]
+        public void CompleteAnswersFailForAnAdminNameThatIsTaken()
+        {
+            TestSite.Install();
+            var path = Path.Combine(TestSite.Root, "App_Data", "install.txt");
+            File.WriteAllText(path, new JavaScriptSerializer().Serialize(TestSite.InstallModel()));
+            try
+            {
+                var answer = ((JsonResult)TestSite.Controller<InstallController>().Complete(TestSite.InstallModel())).Data;
+                Assert.Equal("Fail:" + AccountValidation.ErrorCodeToString(MembershipCreateStatus.DuplicateUserName), answer);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+                Assert.Single(unitOfWork.UserRepository.Get().Where(c => c.Username == TestSite.AdminName));
         }
 
         [Fact]

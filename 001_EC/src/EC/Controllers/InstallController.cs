@@ -9,9 +9,11 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.Security;
 using EC.Data.Sql;
 using EC.Migrations;
 using EC.Models;
+using EC.Models.Validations;
 using EC.Properties;
 using EC.ViewModels;
 using System.Web.Script.Serialization;
@@ -77,6 +79,9 @@ namespace EC.Controllers
 
         public ActionResult SaveConfigAndRecyleApplication(InstallViewModel viewModel)
         {
+            // Once setup has completed, the wizard's steps are closed, as Index is.
+            if (Configuration.HasSetupCompleted())
+                return Json(ModelLocalization.Fail, JsonRequestBehavior.AllowGet);
             try
             {
                 var web = WebConfigurationManager.OpenWebConfiguration("~");
@@ -107,6 +112,8 @@ namespace EC.Controllers
 
         public ActionResult CheckConnection(string dataSource, string connectionString)
         {
+            if (Configuration.HasSetupCompleted())
+                return Json(ModelLocalization.Fail, JsonRequestBehavior.AllowGet);
             try
             {
 
@@ -121,9 +128,11 @@ namespace EC.Controllers
                         isCreatedDatabase = true;
                     }
                 }
-                var connection = CreateConnection(dataSource, connectionString);
-                connection.Open();
-                connection.Close();
+                using (var connection = CreateConnection(dataSource, connectionString))
+                {
+                    connection.Open();
+                    connection.Close();
+                }
                 if (dataSource == "SqlCe")
                 {
                     if (isCreatedDatabase)
@@ -160,8 +169,10 @@ namespace EC.Controllers
                 unitOfWork.SiteSettingRepository.Get().First(c => c.SettingKey == SiteSettingKey.SetupCompleted.ToString()).SettingValue = true.ToString();
 
                 IMembershipService membershipService = new AccountMembershipService();
-                membershipService.CreateUser(viewModel.AdminUserName, viewModel.AdminPassword,
+                var createStatus = membershipService.CreateUser(viewModel.AdminUserName, viewModel.AdminPassword,
                                              viewModel.AdminEmail, null, PortalRole.Admin);
+                if (createStatus != MembershipCreateStatus.Success)
+                    throw new MembershipCreateUserException(AccountValidation.ErrorCodeToString(createStatus));
 
                 unitOfWork.UserRepository.Create(new User
                                                      {
@@ -172,6 +183,7 @@ namespace EC.Controllers
                                                          OpenIds = null
                                                      });
                 unitOfWork.Save();
+                unitOfWork.Dispose();
                 IFormsAuthenticationService formsAuthenticationService = new FormsAuthenticationService();
                 formsAuthenticationService.SignIn(viewModel.AdminUserName, true);
                 ReinstallRouteTable();
@@ -215,6 +227,7 @@ namespace EC.Controllers
                 }
                 else
                     viewModel.AdminUserName = "admin";
+                unitOfWork.Dispose();
             }
             else
             {
@@ -264,8 +277,8 @@ namespace EC.Controllers
         {
             try
             {
-                var context = new ECModelContext();
-                return context.Database.Exists();
+                using (var context = new ECModelContext())
+                    return context.Database.Exists();
             }
             catch (Exception)
             {
