@@ -60,6 +60,11 @@ namespace EC.Tests
             model.OpenId = "http://alice2.example.com/";
             var taken = (ViewResult)TestSite.Controller<AccountController>("/Account/Register").Register(model);
             Assert.Equal(AccountValidation.ErrorCodeToString(MembershipCreateStatus.DuplicateUserName), taken.ViewData.ModelState[""].Errors.Single().ErrorMessage);
+
+            // Without an OpenID, as the admin too was made.
+            var passwordOnly = new RegisterViewModel { UserName = "frank", Email = "frank@example.com", Password = "secret2", ConfirmPassword = "secret2" };
+            Assert.Equal("Default", ((RedirectToRouteResult)TestSite.Controller<AccountController>("/Account/Register").Register(passwordOnly)).RouteName);
+            Assert.True(Membership.ValidateUser("frank", "secret2"));
         }
 
         [Fact]
@@ -114,6 +119,22 @@ namespace EC.Tests
             Assert.False(refused.ActionRan);
             Assert.IsType<HttpUnauthorizedResult>(refused.Result);
             Assert.True(Authorize(TestSite.AdminName).ActionRan);
+            var unreadable = Authorize(TestSite.AdminName, new RolesUnreadable());
+            Assert.False(unreadable.ActionRan);
+            Assert.IsType<HttpUnauthorizedResult>(unreadable.Result);
+        }
+
+        /// <summary>A signed-in admin whose roles cannot be read, as when the role store is unreachable.</summary>
+        private class RolesUnreadable : GenericPrincipal
+        {
+            public RolesUnreadable() : base(new GenericIdentity(TestSite.AdminName), null)
+            {
+            }
+
+            public override bool IsInRole(string role)
+            {
+                throw new System.Configuration.Provider.ProviderException("Operation aborted");
+            }
         }
 
         /// <summary>Posts the OpenID form to Authenticate and follows its redirect back to Authenticate.</summary>
@@ -154,12 +175,12 @@ namespace EC.Tests
             }
         }
 
-        /// <summary>Requests the Admin area's tag list by user (null: signed out) through the area's guard.</summary>
-        private static Invoker Authorize(string user)
+        /// <summary>Requests the Admin area's tag list by user (null: signed out), or as principal, through the area's guard.</summary>
+        private static Invoker Authorize(string user, IPrincipal principal = null)
         {
             var controller = TestSite.Controller<TagController>("/Admin/Tag/List", user);
-            if (user == null)
-                HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
+            if (user == null || principal != null)
+                HttpContext.Current.User = principal ?? new GenericPrincipal(new GenericIdentity(""), new string[0]);
             var invoker = new Invoker();
             Assert.True(invoker.InvokeAction(controller.ControllerContext, "List"));
             return invoker;

@@ -48,11 +48,12 @@ namespace EC.Controllers
         /// machine's ANSI code page, so non-ASCII input can hash differently on another server.
         /// </summary>
         public Guid StringToGuid(string value) {
-            MD5 md5 = MD5.Create();
+            using (MD5 md5 = MD5.Create())
+            {
+                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(value ?? string.Empty));
 
-            byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(value ?? string.Empty));
-
-            return new Guid(hash);
+                return new Guid(hash);
+            }
         }
 
         public MembershipCreateStatus CreateUser(string userName, string password, string email,string openId, PortalRole role)
@@ -64,9 +65,9 @@ namespace EC.Controllers
             MembershipCreateStatus createStatus;
 
             // The openId-derived Guid becomes the provider user key, which is what GetUser(openId)
-            // looks up. No security question or answer is set, and the account is created
-            // approved.
-            provider.CreateUser(userName, password, email, null, null, true, StringToGuid(openId), out createStatus);
+            // looks up; without an openId the provider makes a key of its own. No security
+            // question or answer is set, and the account is created approved.
+            provider.CreateUser(userName, password, email, null, null, true, string.IsNullOrEmpty(openId) ? (object)null : StringToGuid(openId), out createStatus);
             if (createStatus != MembershipCreateStatus.Success) return createStatus;
 
             // The role name is the enum member name, and the role is created the first time it is

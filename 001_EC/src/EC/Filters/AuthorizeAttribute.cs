@@ -41,7 +41,9 @@ namespace EC.Filters
             }
             catch (Exception ex)
             {
+                // A user whose role cannot be read is refused, as one without the role is.
                 ErrorSignal.FromCurrentContext().Raise(ex);
+                filterContext.Result = new HttpUnauthorizedResult();
             }
         }
     }
