@@ -60,6 +60,36 @@ namespace EC.Tests
                 Assert.False(unitOfWork.CommentRepository.Get().Any(c => c.CommentHtml == "refused"));
         }
 
+        [Fact]
+        public void InvalidFormIsShownAgainAndStoresNothing()
+        {
+            var model = NewComment(TestSite.SeededPost().PageId, "mistyped");
+            model.Comment.Email = "reader@example";
+            var controller = TestSite.Controller<BlogController>("/Blog/NewComment");
+            var metadata = ModelMetadataProviders.Current.GetMetadataForType(() => model.Comment, typeof(Comment));
+            foreach (var error in ModelValidator.GetModelValidator(metadata, controller.ControllerContext).Validate(null))
+                controller.ModelState.AddModelError("Comment." + error.MemberName, error.Message);
+
+            var result = (PartialViewResult)controller.NewComment(model, Answer(true));
+
+            Assert.Same(model, result.Model);
+            using (var unitOfWork = DependencyResolver.Current.GetService<IECUnitOfWork>())
+                Assert.False(unitOfWork.CommentRepository.Get().Any(c => c.CommentHtml == "mistyped"));
+        }
+
+        [Fact]
+        public void WebAddressIsCheckedAtOnce()
+        {
+            // A long run of letters before a character that the pattern refuses.
+            var comment = new Comment { UserName = "reader", Email = "reader@example.com", CommentHtml = "web", Web = "http://" + new string('a', 40) + "!" };
+            var controller = TestSite.Controller<BlogController>("/Blog/NewComment");
+            var metadata = ModelMetadataProviders.Current.GetMetadataForType(() => comment, typeof(Comment));
+
+            var errors = ModelValidator.GetModelValidator(metadata, controller.ControllerContext).Validate(null).ToList();
+
+            Assert.Equal(ModelLocalization.Comment_Web_You_need_to_fill_in_an_web_address, errors.Single().Message);
+        }
+
         [Theory]
         [InlineData(false, 0)]
         [InlineData(true, 1)]

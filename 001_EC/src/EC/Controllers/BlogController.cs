@@ -244,6 +244,13 @@ namespace EC.Controllers
                                        });
             }
 
+            // A form that does not validate (a mistyped email, say) could not be stored: it is
+            // shown again with its messages.
+            if (!ModelState.IsValid)
+            {
+                return PartialView(viewModel);
+            }
+
             var page =
                 unitOfWork.PageRepository.Get().Where(
                     c => c.PageId == viewModel.PageId).Select(c => new

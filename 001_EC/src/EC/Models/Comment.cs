@@ -28,7 +28,7 @@ namespace EC.Models {
         /// Optional, but when present it must start with http, https, ftp or ftps followed by
         /// "://". StringLength caps it at 50 characters.
         /// </summary>
-        [RegularExpression(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&amp;%\$#_]*)?$", ErrorMessageResourceType = typeof(ModelLocalization), ErrorMessageResourceName = "Comment_Web_You_need_to_fill_in_an_web_address")]
+        [RegularExpression(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])?(:[0-9]*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&amp;%\$#_]*)?$", ErrorMessageResourceType = typeof(ModelLocalization), ErrorMessageResourceName = "Comment_Web_You_need_to_fill_in_an_web_address")]
         [Display(Name = "Web", ResourceType = typeof(ModelLocalization))]
         [StringLength(50)]
         public string Web { get; set; }
