@@ -122,6 +122,23 @@ namespace EC.Tests
         }
 
         [Fact]
+        public void PageAndPostAddressesShowThePageWithTheirWholeSlug()
+        {
+            var unitOfWork = UnitOfWork();
+            var published = DateTime.Now.AddDays(-1);
+            var longest = "/" + new string('a', 254);
+            foreach (var slug in new[] { "/whole-longer", "/whole", "whole-post-longer", "whole-post", longest })
+                unitOfWork.PageRepository.Create(new Page { Title = slug, Slug = slug, ContentHtml = "<p>whole</p>", LayoutId = 1, IsPublish = true, ShowPostList = !slug.StartsWith("/"), Published = published, Created = published, LastModified = published });
+            unitOfWork.Save();
+
+            Assert.Equal("/whole", ((Page)((ViewResult)TestSite.Controller<BlogController>("/whole").DynamicPageSlug("/whole")).Model).Slug);
+            Assert.Equal("/whole", ((Page)((ViewResult)TestSite.Controller<BlogController>("/whole?from=feed").DynamicPageSlug("whole")).Model).Slug);
+            Assert.Equal("whole-post", ((Page)((ViewResult)TestSite.Controller<BlogController>().BlogPost(published.Year, published.Month, null, "whole-post")).Model).Slug);
+            // An address longer than the 255 characters of a slug is cut to them.
+            Assert.Equal(longest, TestSite.Controller<BlogController>(longest + "?from=feed").RouteData.Values["pageSlug"]);
+        }
+
+        [Fact]
         public void PageShowsOnlyItsPublishedComments()
         {
             var unitOfWork = UnitOfWork();
@@ -314,6 +331,8 @@ namespace EC.Tests
             try
             {
                 new EC.Filters.HandleErrorAttribute().OnException(context);
+                // A part that cannot be made is not made, and why is logged too.
+                Assert.Null(DependencyResolver.Current.GetService(typeof(EC.Filters.AuthorizeAttribute)));
             }
             finally
             {
@@ -324,6 +343,7 @@ namespace EC.Tests
             Assert.Equal("Error", result.ViewName);
             Assert.Equal("TagPosts", ((HandleErrorInfo)result.Model).ActionName);
             Assert.Contains("no-such-tag): " + exception.GetType().FullName, log.ToString());
+            Assert.Contains("no-such-tag): System.ComponentModel.Composition.CompositionException", log.ToString());
         }
     }
 }

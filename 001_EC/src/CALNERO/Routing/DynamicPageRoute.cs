@@ -27,7 +27,7 @@ namespace EC.Routing {
             // addresses in that same form.
             var slug = httpContext.Request.RawUrl;
             if (slug.Length > 255)
-                slug = slug.Substring(0, 254);
+                slug = slug.Substring(0, 255);
 
             var query =
                 from c in _unitOfWork.PageRepository.Get("")

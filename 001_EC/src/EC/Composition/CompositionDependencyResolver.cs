@@ -111,8 +111,9 @@ namespace EC.Composition
                 ErrorSignal.FromCurrentContext().Raise(ex);
                 return null;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorSignal.FromCurrentContext().Raise(ex);
                 return null;
             }
         }
@@ -131,10 +132,9 @@ namespace EC.Composition
                 }
                 
                 // If not, we try the default Resolver.
-                IEnumerable<object> defaultResolvedServices = defaultDependencyResolver.GetServices(serviceType);
-                // The whole sequence is passed to ComposeParts as one object, not each resolved
-                // service.
-                container.ComposeParts(defaultResolvedServices);
+                IEnumerable<object> defaultResolvedServices = defaultDependencyResolver.GetServices(serviceType).ToList();
+                // Each resolved service is composed, as GetService composes the one it resolves.
+                container.ComposeParts(defaultResolvedServices.ToArray());
                 return defaultResolvedServices;
             }
             catch (ReflectionTypeLoadException ex)
@@ -146,10 +146,12 @@ namespace EC.Composition
                     ex.LoaderExceptions.ToList().ForEach(c => sb.AppendLine(c.Message));
                 }
 
+                ErrorSignal.FromCurrentContext().Raise(new Exception(sb.ToString(), ex));
                 return null;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorSignal.FromCurrentContext().Raise(ex);
                 return null;
             }
         }

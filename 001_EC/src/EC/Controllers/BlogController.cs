@@ -51,12 +51,12 @@ namespace EC.Controllers
             try
             {
                 pageSlug = GetRawSlug(pageSlug);
-                // Contains matches partial slugs, so "post" also finds "my-post-2". First throws
-                // when nothing matches, and the catch below turns that into the first page of the
-                // post list.
+                // The slug matches whole, with the leading "/" that DynamicPageRoute hands on or
+                // without it, as the {pageSlug} route hands it on. First throws when nothing
+                // matches, and the catch below turns that into the first page of the post list.
                 var page = unitOfWork.PageRepository.Get(c => c.Tags, c => c.Comments, c => c.Layout).First(
                         c =>
-                        c.Slug.Contains(pageSlug) && c.Published < DateTime.Now && c.IsPublish);
+                        (c.Slug == pageSlug || c.Slug == "/" + pageSlug) && c.Published < DateTime.Now && c.IsPublish);
                 // Unpublished comments are dropped before rendering so that readers never see
                 // them.
                 page.Comments = page.Comments.Where(l => l.IsPublished).ToList();
@@ -82,12 +82,12 @@ namespace EC.Controllers
                 unitOfWork.PageRepository.Get().Count(
                     c =>
                     c.Published.Year == year && (c.Published.Month == month || month == null) &&
-                    (c.Published.Day == day || day == null) && c.Slug.Contains(slug) && c.Published < DateTime.Now &&
+                    (c.Published.Day == day || day == null) && c.Slug == slug && c.Published < DateTime.Now &&
                     c.IsPublish);
 
-            // Only a single match is rendered. Zero matches, or several pages whose slugs all
-            // contain the value, send the reader to Search with the slug as the search term. This
-            // keeps First below from picking one of several pages arbitrarily.
+            // Only a single match is rendered. Zero matches, or several pages with this slug in
+            // the period, send the reader to Search with the slug as the search term. This keeps
+            // First below from picking one of several pages arbitrarily.
             if (pageCount != 1)
             {
                 return RedirectToAction("Search", new { searchKey = slug });
@@ -97,7 +97,7 @@ namespace EC.Controllers
                 unitOfWork.PageRepository.Get(c => c.Tags, c => c.Comments, c => c.Layout).First(
                     c =>
                     c.Published.Year == year && (c.Published.Month == month || month == null) &&
-                    (c.Published.Day == day || day == null) && c.Slug.Contains(slug) && c.Published < DateTime.Now &&
+                    (c.Published.Day == day || day == null) && c.Slug == slug && c.Published < DateTime.Now &&
                     c.IsPublish);
             page.Comments = page.Comments.Where(l => l.IsPublished).ToList();
             return DynamicPage(page);
@@ -302,16 +302,17 @@ namespace EC.Controllers
                                    Subject = viewModel.Title,
                                    To = unitOfWork.SiteSettingRepository[SiteSettingKey.CommentAlertEMail]
                                };
-                // Send failures are logged inside SendMailWithMailView and are not rethrown, so
-                // the reader still sees the success status.
-                SendMailWithMailView(mail);
-                ViewBag.Status = EC.Properties.ModelLocalization.BlogController_Contact_Message_has_been_send;
+                // Send failures are logged inside SendMailWithMailView, which answers whether the
+                // mail went, and the reader sees that status.
+                ViewBag.Status = SendMailWithMailView(mail)
+                    ? EC.Properties.ModelLocalization.BlogController_Contact_Message_has_been_send
+                    : EC.Properties.ModelLocalization.Fail;
             }
             ViewBag.ContactMessage = unitOfWork.SiteSettingRepository[SiteSettingKey.ContactMessage];
             return View(viewModel);
         }
 
-        public void SendMailWithMailView(MailViewModel viewModel)
+        public bool SendMailWithMailView(MailViewModel viewModel)
         {
             ViewEngineResult viewEngine = null;
             // Takes the first view engine that finds a "Mail" partial view.
@@ -329,7 +330,7 @@ namespace EC.Controllers
             {
                 // A missing template is logged and the mail is silently skipped.
                 ErrorSignal.FromCurrentContext().Raise(new Exception("Mail view not found."));
-                return;
+                return false;
             }
 
             var message = new MailMessage(viewModel.From, viewModel.To)
@@ -351,10 +352,17 @@ namespace EC.Controllers
                 client.EnableSsl = bool.Parse(unitOfWork.SiteSettingRepository[SiteSettingKey.EmailEnableSsl]);
                 client.Credentials = new NetworkCredential(unitOfWork.SiteSettingRepository[SiteSettingKey.EmailUserName], unitOfWork.SiteSettingRepository[SiteSettingKey.EmailUserPassword]);
                 client.Send(message);
+                return true;
             }
             catch (Exception exception)
             {
                 ErrorSignal.FromCurrentContext().Raise(exception);
+                return false;
+            }
+            finally
+            {
+                message.Dispose();
+                client.Dispose();
             }
         }
 

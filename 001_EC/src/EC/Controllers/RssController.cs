@@ -79,7 +79,7 @@ namespace EC.Controllers
                                        Title = p.Title,
                                        Uri = new Uri(Url.GetSlugUrl(p.Published, p.Slug)),
                                        Length = p.ContentHtml.Length,
-                                       MediaType = "html",
+                                       MediaType = "text/html",
                                    });
                 postList.Add(item);
             }
