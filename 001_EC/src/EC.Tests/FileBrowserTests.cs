@@ -78,8 +78,9 @@ namespace EC.Tests
         [Fact]
         public void ProcessSubmitSavesTheUploadsIntoTheSelectedFolder()
         {
+            // An empty file input binds as null.
             var controller = Controller(new FileBrowserController());
-            controller.ProcessSubmit(new[] { new PostedFile("notes.txt", "hello") }, Path.Combine(root, "Content"));
+            controller.ProcessSubmit(new[] { null, new PostedFile("notes.txt", "hello") }, Path.Combine(root, "Content"));
 
             Assert.Equal("hello", File.ReadAllText(Path.Combine(root, "Content", "notes.txt")));
             Assert.Equal(new[] { "notes.txt (5 bytes)" }, (IEnumerable<string>)controller.TempData["UploadedAttachments"]);

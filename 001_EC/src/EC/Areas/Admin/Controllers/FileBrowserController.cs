@@ -68,9 +68,9 @@ namespace EC.Areas.Admin.Controllers
                 }
             }
 
-            // ViewData does not survive the redirect below.
-            ViewData["message"] = message;
-            ViewData["FileBrowser_checkedNodes"] = fileBrowserCheckedNodes;
+            // TempData survives the redirect below, so Index shows the message.
+            TempData["message"] = message;
+            TempData["FileBrowser_checkedNodes"] = fileBrowserCheckedNodes;
             return RedirectToAction("Index");
         }
 
@@ -93,7 +93,7 @@ namespace EC.Areas.Admin.Controllers
                 ErrorSignal.FromCurrentContext().Raise(exception);
             }
 
-            ViewData["message"] = "File not found!";
+            TempData["message"] = "File not found!";
             return RedirectToAction("Index");
         }
 
@@ -117,10 +117,11 @@ namespace EC.Areas.Admin.Controllers
             if (attachments != null)
             {
                 var attachmentList = attachments.ToList();
-                // The summary is built before saving, and null entries are skipped.
+                // The summary is built before saving; null entries (empty file inputs) are skipped
+                // by both.
                 TempData["UploadedAttachments"] = GetFileInfo(attachmentList);
 
-                foreach (var attachedFile in attachmentList)
+                foreach (var attachedFile in attachmentList.Where(a => a != null))
                 {
                     // GetFileName drops any client-sent folder part, so only the bare name is
                     // used.
