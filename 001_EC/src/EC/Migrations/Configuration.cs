@@ -169,13 +169,14 @@ namespace EC.Migrations
         private static void AddDefaultLayout(IECUnitOfWork unitOfWork) {
             // add default layout
             string defaultLayoutName = unitOfWork.SiteSettingRepository[SiteSettingKey.DefaultLayoutName];
-            // Skips when a layout already has the name stored in the DefaultLayoutName setting.
+            // Skips when a layout already has the name stored in the DefaultLayoutName setting;
+            // else the default layout is made under that name, so the next run finds it.
             if (unitOfWork.LayoutRepository.Get().Any(c => c.Name.Equals(defaultLayoutName)))
                 return;
             unitOfWork.LayoutRepository.Create(new Layout {
                 CssPath = "~/Content/Layout.css",
                 LayoutPath = "~/Views/Shared/_Layout.cshtml",
-                Name = "Default Layout"
+                Name = defaultLayoutName
             });
             unitOfWork.Save();
         }

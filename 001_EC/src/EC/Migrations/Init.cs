@@ -154,6 +154,7 @@ namespace EC.Migrations
                     .Index(t => t.Tag_TagId)
                     .Index(t => t.Page_PageId);
             }
+            context.Dispose();
         }
         
         /// <summary>

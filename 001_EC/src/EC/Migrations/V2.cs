@@ -253,29 +253,29 @@ namespace EC.Migrations
             
             // From here on, columns are narrowed to fixed lengths. Values longer than the new
             // limit are cut by the Substring trim instead of making the copy fail.
-            ChangeColumnType("Layouts", "CssPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},0,100)");
-            ChangeColumnType("Users", "Username", c => c.String(nullable: false, maxLength: 50), "Substring({0},0,50)");
-            ChangeColumnType("Users", "PortalRole_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("OpenIds", "OpenIdUrl", c => c.String(maxLength: 500), "Substring({0},0,500)");
-            ChangeColumnType("SiteSettings", "SettingKey", c => c.String(maxLength: 50), "Substring({0},0,50)");
-            ChangeColumnType("SiteSettings", "SettingValue", c => c.String(maxLength: 50), "Substring({0},0,50)");
+            ChangeColumnType("Layouts", "CssPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},1,100)");
+            ChangeColumnType("Users", "Username", c => c.String(nullable: false, maxLength: 50), "Substring({0},1,50)");
+            ChangeColumnType("Users", "PortalRole_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("OpenIds", "OpenIdUrl", c => c.String(maxLength: 500), "Substring({0},1,500)");
+            ChangeColumnType("SiteSettings", "SettingKey", c => c.String(maxLength: 50), "Substring({0},1,50)");
+            ChangeColumnType("SiteSettings", "SettingValue", c => c.String(maxLength: 50), "Substring({0},1,50)");
             // The history tables were created empty earlier in this method, so for them the copy
             // moves no rows and only the column definition changes.
-            ChangeColumnType("CommentHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("LayoutHistories", "LayoutPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},0,100)");
-            ChangeColumnType("LayoutHistories", "CssPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},0,100)");
-            ChangeColumnType("LayoutHistories", "Name", c => c.String(nullable: false, maxLength: 100), "Substring({0},0,100)");
-            ChangeColumnType("LayoutHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("TagHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("UserHistories", "Username", c => c.String(nullable: false, maxLength: 50), "Substring({0},0,50)");
-            ChangeColumnType("UserHistories", "PortalRole_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("UserHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("PageHistories", "Title", c => c.String(nullable: false, maxLength: 500), "Substring({0},0,500)");
-            ChangeColumnType("PageHistories", "Slug", c => c.String(nullable: false, maxLength: 500), "Substring({0},0,500)");
-            ChangeColumnType("PageHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
-            ChangeColumnType("SiteSettingHistories", "SettingKey", c => c.String(maxLength: 50), "Substring({0},0,50)");
-            ChangeColumnType("SiteSettingHistories", "SettingValue", c => c.String(maxLength: 50), "Substring({0},0,50)");
-            ChangeColumnType("SiteSettingHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},0,10)");
+            ChangeColumnType("CommentHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("LayoutHistories", "LayoutPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},1,100)");
+            ChangeColumnType("LayoutHistories", "CssPath", c => c.String(nullable: false, maxLength: 100), "Substring({0},1,100)");
+            ChangeColumnType("LayoutHistories", "Name", c => c.String(nullable: false, maxLength: 100), "Substring({0},1,100)");
+            ChangeColumnType("LayoutHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("TagHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("UserHistories", "Username", c => c.String(nullable: false, maxLength: 50), "Substring({0},1,50)");
+            ChangeColumnType("UserHistories", "PortalRole_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("UserHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("PageHistories", "Title", c => c.String(nullable: false, maxLength: 500), "Substring({0},1,500)");
+            ChangeColumnType("PageHistories", "Slug", c => c.String(nullable: false, maxLength: 500), "Substring({0},1,500)");
+            ChangeColumnType("PageHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
+            ChangeColumnType("SiteSettingHistories", "SettingKey", c => c.String(maxLength: 50), "Substring({0},1,50)");
+            ChangeColumnType("SiteSettingHistories", "SettingValue", c => c.String(maxLength: 50), "Substring({0},1,50)");
+            ChangeColumnType("SiteSettingHistories", "Operation_Value", c => c.String(maxLength: 10), "Substring({0},1,10)");
             
             // Key and foreign-key columns are set to long here, after their constraints have been
             // dropped and before the keys are added back.
@@ -317,6 +317,7 @@ namespace EC.Migrations
             CreateIndex("TagPages", "Tag_TagId");
             AddForeignKey("TagPages", "Page_PageId", "Pages", "PageId", cascadeDelete: true);
             CreateIndex("TagPages", "Page_PageId");
+            context.Dispose();
         }
         
         /// <summary>
@@ -365,9 +366,10 @@ namespace EC.Migrations
         private void ChangeColumnType(string table, string column, Func<ColumnBuilder, ColumnModel> columnAction, string trim = null)
         {
             AddColumn(table, column + "1", columnAction);
-            // Example: for table Layouts, column CssPath and trim "Substring({0},0,100)", this
-            // emits "UPDATE Layouts SET CssPath1 = Substring(CssPath,0,100)". The trim is applied
-            // on both copies, so the value is cut to fit the new length before it is written.
+            // Example: for table Layouts, column CssPath and trim "Substring({0},1,100)", this
+            // emits "UPDATE Layouts SET CssPath1 = Substring(CssPath,1,100)" (SQL counts from 1).
+            // The trim is applied on both copies, so the value is cut to fit the new length before
+            // it is written; the second cut leaves it as it is.
             Sql("UPDATE " + table + " SET " + column + "1 = " + (string.IsNullOrEmpty(trim) ? column : string.Format(trim, column)));
             DropColumn(table, column);
             AddColumn(table, column, columnAction);

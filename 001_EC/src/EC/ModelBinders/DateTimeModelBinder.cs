@@ -8,6 +8,9 @@ namespace EC.ModelBinders
         public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)
         {
             ValueProviderResult valueResult = bindingContext.ValueProvider.GetValue(bindingContext.ModelName);
+            // No value for the name binds nothing, as MVC's own binder does.
+            if (valueResult == null)
+                return null;
             var modelState = new ModelState { Value = valueResult };
             object actualValue = null;
             try

@@ -56,7 +56,7 @@ namespace EC.Models
 
             return new UserInfo
             {
-                UserId = Int32.Parse(split[0]),
+                UserId = Int64.Parse(split[0]),
                 Username = split[1],
                 Email = split[2],
                 FullName = split[3],

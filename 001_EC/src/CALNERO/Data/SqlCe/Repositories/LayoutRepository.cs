@@ -45,7 +45,8 @@ namespace CALNERO.Data.SqlCe.Repositories {
 
         public void Delete(int id) {
             Layout layout = GetDbSet<Layout>().Find(id);
-            GetDbSet<Layout>().Remove(layout);
+            // A layout that is already gone counts as deleted.
+            if(layout != null) GetDbSet<Layout>().Remove(layout);
             UnitOfWork.SaveChanges();
         }
     }

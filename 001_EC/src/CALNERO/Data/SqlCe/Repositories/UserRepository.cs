@@ -51,16 +51,16 @@ namespace CALNERO.Data.SqlCe.Repositories {
             this.AddOpenId(openId);
         }
         public void RemoveOpenId(string identifier) {
-            // Deletes only while more than one OpenId row carries this exact identifier; at one or
-            // zero it throws and nothing is removed. Only the first match is deleted.
-            if(this.GetDbSet<OpenId>().Count(o => o.OpenIdUrl == identifier) > 1) {
+            // Deletes only while the user who has this identifier has more than one OpenId; at one
+            // (or an unknown identifier) it throws and nothing is removed.
+            if(this.GetDbSet<OpenId>().Count(o => o.User.OpenIds.Any(i => i.OpenIdUrl == identifier)) > 1) {
                 var openid = GetDbSet<OpenId>().First(o => o.OpenIdUrl == identifier);
                 base.GetDbSet<OpenId>().Remove(openid); UnitOfWork.SaveChanges();
             } else throw new System.Exception(Properties.ModelLocalization.UserRepository_RemoveOpenId_Cannot_delete_the_last_OpenID_identifier__Every_user_account_has_to_be_associated_with_at_least_on_OpenID_);
         }
         public void RemoveUser(User user) {
-            // Cascade delete is off in the model, so the user's OpenId rows are not deleted along
-            // with it.
+            // Cascade delete is off in the model, so the user's OpenId rows are removed first.
+            foreach(var openId in GetDbSet<OpenId>().Where(o => o.UserId == user.UserId).ToList()) GetDbSet<OpenId>().Remove(openId);
             GetDbSet<User>().Remove(user);
             UnitOfWork.SaveChanges();
         }

@@ -106,9 +106,10 @@ namespace EC.Data.Sql.Base
         /// <param name="id">Id of the object to delete.</param>
         public virtual void Delete(object id)
         {
-            // If no row has this id, Find returns null and the overload below receives null.
+            // If no row has this id, Find returns null and there is nothing left to delete.
             TEntity entityToDelete = entitySet.Find(id);
-            Delete(entityToDelete);
+            if (entityToDelete != null)
+                Delete(entityToDelete);
         }
 
         /// <summary>
