@@ -4,7 +4,7 @@
 # ROOT, default the repository's web root)
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-root=${ROOT:-$here/001_EC/src/EC}
+root=${ROOT:-$here/src/EC}
 port=${PORT:-8080}
 run="$here/.run/$port"
 stop() {
