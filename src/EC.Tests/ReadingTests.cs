@@ -17,7 +17,7 @@ using Xunit;
 namespace EC.Tests
 {
     /// <summary>
-    /// Reading the blog (jobs 2 to 7, 10, 11, 12, 14 and 27) on the installed test site.
+    /// Reading the blog on the installed test site: pages, posts, tags, feeds and the widgets.
     /// </summary>
     public class ReadingTests
     {
